@@ -1,0 +1,45 @@
+using Melvedex.Express.express.model;
+using Melvedex.Express.oo.model;
+
+namespace Melvedex.Express.oo.classbased
+{
+    public class Generator : Melvedex.Express.oo.ifacebased.Generator
+    {
+        public Generator(Schema schema) : base(schema)
+           
+        {
+        }
+
+        protected internal override void TranslateNames()
+        {
+            // Unlike the abstract-based generator, entities here become concrete classes; selects
+            // stay interfaces.
+            foreach (string name in schema.namedItems.Keys)
+            {
+                NamedItem ni = schema.namedItems[name];
+                NamedType nt = null;
+                string name1 = ni.name;
+                switch (ni.GetNIType())
+                {
+                    case NIType.DefTypePrimitive:
+                    case NIType.DefTypeEnum:
+                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        break;
+                    case NIType.DefTypeAggr:
+                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        break;
+                    case NIType.DefTypeSelect:
+                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.IFACE), ni);
+                        break;
+                    case NIType.Entity:
+                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        break;
+                }
+                // Any item kind not handled above is stored as null under its name, and the map is
+                // overwritten if two items share a name.
+                module.typesByName[name1] = nt;
+                AddNi2nt(ni, nt);
+            }
+        }
+    }
+}

@@ -1,0 +1,38 @@
+using Melvedex.Express.express.model;
+using Melvedex.Express.oo.model;
+
+namespace Melvedex.Express.oo.ifacebased{
+	public class Generator:AbstractGenerator{
+		public Generator(Schema schema):base(schema){
+		}
+		
+		protected internal override void  TranslateNames(){
+			// In this mapping entities and most defined types become interfaces, while selects
+			// become abstract classes.
+			foreach(string name in schema.namedItems.Keys){
+				NamedItem ni=schema.namedItems[name];
+				NamedType nt=null;
+				string name1=name;
+				switch(ni.GetNIType()){
+					case NIType.DefTypePrimitive:
+					case NIType.DefTypeEnum:
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
+						break;
+					case NIType.DefTypeAggr:
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
+						break;
+					case NIType.DefTypeSelect:
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.ABSTRACT),ni);
+						break;
+					case NIType.Entity:
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
+						break;
+					
+				}
+				// Item kinds the switch does not cover are still registered, with a null type.
+				module.typesByName[name1]=nt;
+				AddNi2nt(ni,nt);
+			}
+		}
+	}
+}

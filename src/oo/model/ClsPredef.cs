@@ -1,0 +1,17 @@
+namespace Melvedex.Express.oo.model{
+	
+	public class ClsPredef:IfaceOrCls{
+		
+		/// <summary>
+		/// Predefined types are always concrete classes.
+		/// </summary>
+		public ClsPredef(string name):base(name){
+			kind=CLASS;
+		}
+		
+		public ClsPredef(string name,IfaceOrCls[][] contstructors):base(name){
+			kind=CLASS;
+			this.contstructors=contstructors;
+		}
+	}
+}

@@ -1,0 +1,10 @@
+namespace Melvedex.Express.runtime.basetypes
+{
+	/// <summary>
+	/// Source of unique GUID strings.
+	/// </summary>
+	public interface GUIDProvider
+	{
+		string generateUniqueGUID();
+	}
+}

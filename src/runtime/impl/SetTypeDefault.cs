@@ -1,0 +1,40 @@
+using System;
+using Melvedex.Express.runtime.basetypes;
+
+namespace Melvedex.Express.runtime.impl {
+/// <summary>
+/// Fixed-size array-backed set; nothing here checks that items are unique.
+/// </summary>
+public class SetTypeDefault<T> : Melvedex.Express.runtime.basetypes.SetType<T>, DefaultObject {
+	protected static T[] __dataEmpty = new T[0];
+	protected T[] __data;
+
+	public SetTypeDefault() {
+		__data = __dataEmpty;
+	}
+	
+	public SetTypeDefault(T[] arr) {
+		__data = arr;
+	}
+
+	public override T getByIndex(int index) {
+		return __data[index];
+	}
+	
+	public override int Length {
+		get {
+			return __data.Length;
+		}
+	}
+
+	protected override object __setByIndex(int index, object val) {
+		// Index -1 means append, and that is not supported here.
+		if (index == -1) throw new Exception("Not implemented.");
+		__data[index] = (T)val;
+		return val;
+	}
+	public override object setByIndex_new(int index, Type type) {
+		throw new Exception("Not implemented.");
+	}
+}
+}

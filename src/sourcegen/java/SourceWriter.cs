@@ -1,0 +1,236 @@
+using System;
+using System.Text;
+using Melvedex.Express.oo.model;
+namespace Melvedex.Express.sourcegen.java
+{
+	/// <summary>
+	/// Writes the Java declarations: a schema class with hash lookup methods and one file per
+	/// interface or class.
+	/// </summary>
+	public class SourceWriter : Melvedex.Express.sourcegen.SourceWriter
+	{
+		public SourceWriter(Module module) : base(module)
+		{
+		}
+		public static void AddCommonImports(StringBuilder sb)
+		{
+			sb.Append("import java.util.*; \n");
+			sb.Append("import Melvedex.Express.runtime.basetypes.*; \n");
+			sb.Append("import Melvedex.Express.runtime.impl.*; \n");
+			sb.Append("import Melvedex.Express.runtime.attributes.*; \n\n");
+		}
+		protected internal virtual void WriteModule(string folder)
+		{
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("package Melvedex.Express.schemas." + this.module.name + "; \n\n");
+			SourceWriter.AddCommonImports(stringBuilder);
+			string hashAttributes = this.GetHashAttributes();
+			// The raw hashAttributes list goes into the schema annotation so the runtime can read
+			// it back.
+			stringBuilder.Append("  @EDMSchema(name=\"" + this.module.name + "\"" + ((hashAttributes == null) ? string.Empty : (",hashAttributes=\"" + hashAttributes + "\"")) + ")\n");
+			stringBuilder.Append("  public abstract class " + this.module.name + " extends ModelType { \n\n");
+			string[] array = (hashAttributes == null) ? new string[0] : Sharpen.Extensions.Split(hashAttributes, ",");
+			for (int i = 0; i < array.Length; i++)
+			{
+				string text = Sharpen.Runtime.Substring(array[i], 0, array[i].IndexOf('.'));
+				string text2 = Sharpen.Runtime.Substring(array[i], array[i].IndexOf('.') + 1);
+				// Produces one selectXByY method per "Entity.attr" entry. An entry without a dot
+				// fails in Substring.
+				stringBuilder.Append("    public " + text + " select" + text + "By" + text2 + "(Object value) { return (" + text + ")selectInstancesByHashAttribute(typeof(" + text + "), \"" + text2 + "\", value); } \n");
+			}
+			stringBuilder.Append("  } \n");
+			SourceWriter.String2File(new Sharpen.FilePath(folder, this.module.name + ".java"), stringBuilder.ToString());
+		}
+		protected internal virtual void WriteNamedType(Sharpen.FilePath _file, IfaceOrCls nt)
+		{
+			if (nt is ClsPredef)
+			{
+				return;
+			}
+			StringBuilder stringBuilder = new StringBuilder();
+			stringBuilder.Append("package Melvedex.Express.schemas." + this.module.name + "; \n\n");
+			SourceWriter.AddCommonImports(stringBuilder);
+			this.WriteNamedTypeContent(stringBuilder, nt);
+			SourceWriter.String2File(_file, stringBuilder.ToString());
+		}
+		protected internal virtual void WriteAnnot(StringBuilder sb, Annot annot)
+		{
+			sb.Append(string.Concat(new string[]
+			{
+				"@",
+				annot.type,
+				"(name=\"",
+				annot.name,
+				"\""
+			}));
+			if (annot.@params != null)
+			{
+				foreach (string text in annot.@params.Keys)
+				{
+					// Parameter values are written verbatim, so string values must already carry
+					// their own quotes.
+					sb.Append("," + text + "=" + Sharpen.Extensions.Get(annot.@params, text));
+				}
+			}
+			sb.Append(") \n");
+		}
+		protected internal virtual void WriteNamedTypeContent(StringBuilder sb, IfaceOrCls nt)
+		{
+			bool flag = this.options.Contains(",New,");
+			bool flag8 = nt is ClsPredefEnum;
+			if (nt.annot != null)
+			{
+				this.WriteAnnot(sb, nt.annot);
+			}
+			// Kind 1 is a class and kind 3 an abstract class. Any other kind is an interface,
+			// unless the type is a predefined enum.
+			sb.Append("public " + (flag8 ? "enum" : ((nt.kind == 1) ? "class" : ((nt.kind == 3) ? "abstract class" : "interface"))) + " " + nt.name);
+			if (nt.kind != 0)
+			{
+				if (nt.extend != null && nt.extend.Length > 0)
+				{
+					for (int i = 0; i < nt.extend.Length; i++)
+					{
+						sb.Append(((i == 0) ? " extends " : ",") + SourceWriter.FixGenTypeName(nt.extend[i].name, true));
+					}
+				}
+				if (nt.impl != null && nt.impl.Length > 0)
+				{
+					for (int i = 0; i < nt.impl.Length; i++)
+					{
+						sb.Append(((i == 0) ? " implements " : ",") + SourceWriter.FixGenTypeName(nt.impl[i].name, true));
+					}
+				}
+			}
+			else
+			{
+				if (nt.extend != null && nt.extend.Length > 0)
+				{
+					for (int i = 0; i < nt.extend.Length; i++)
+					{
+						sb.Append(((i == 0) ? " extends " : ",") + SourceWriter.FixGenTypeName(nt.extend[i].name, true));
+					}
+				}
+				if (nt.impl != null && nt.impl.Length > 0)
+				{
+					for (int i = 0; i < nt.impl.Length; i++)
+					{
+						// An interface can only extend, so impl entries continue the extends list,
+						// or start it when there is no extend.
+						sb.Append((((i == 0 && (nt.extend == null || nt.extend.Length == 0)) ? " extends " : ",") + SourceWriter.FixGenTypeName(nt.impl[i].name, true)).ToString());
+					}
+				}
+			}
+			sb.Append(" { \n\n");
+			if (nt.contstructors != null)
+			{
+				for (int i = 0; i < nt.contstructors.Length; i++)
+				{
+					sb.Append("  public " + nt.name + "(");
+					for (int j = 0; j < nt.contstructors[i].Length; j++)
+					{
+						// Parameters are named v, v1, v2 and so on, and the super call below must
+						// pass them in the same order.
+						sb.Append(((j == 0) ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.contstructors[i][j].name, true) + " v" + ((j == 0) ? string.Empty : string.Empty + j));
+					}
+					sb.Append(") { super(");
+					for (int j = 0; j < nt.contstructors[i].Length; j++)
+					{
+						sb.Append(((j == 0) ? string.Empty : ", ") + "v" + ((j == 0) ? string.Empty : string.Empty + j));
+					}
+					sb.Append("); } \n");
+				}
+				sb.Append("\n");
+			}
+			for (int i = 0; nt.props != null && i < nt.props.Length; i++)
+			{
+				Prop prop = nt.props[i];
+				string text2 = SourceWriter.MakePropertyTypeName(prop, this.options, null, false, true);
+				string str = (nt.kind == 3) ? "abstract " : string.Empty;
+				string text3 = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
+				string text4 = (prop.access == PropAccessEnum.PublicGet) ? "protected " : text3;
+				// Interfaces only declare public getters. Classes declare every accessor.
+				if ("public".Equals(text3) || nt.kind != 0)
+				{
+					if (prop.annot != null)
+					{
+						sb.Append("  ");
+						this.WriteAnnot(sb, prop.annot);
+					}
+					sb.Append("  " + str + text3 + " " + text2 + " get" + prop.name + "(); \n\n");
+					if ("public".Equals(text4) || nt.kind != 0)
+					{
+						if (prop.annot != null)
+						{
+							sb.Append("  ");
+							this.WriteAnnot(sb, prop.annot);
+						}
+						sb.Append("  " + str + text4 + " void set" + prop.name + "(" + text2 + " val); \n");
+					}
+					// Assumes prop.annot is non-null here, even though the annotation write above
+					// checks for null.
+					if (!prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) && !prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR) && prop.ptype is IfaceOrCls)
+					{
+						if (prop.aggrs != null || (((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON))))
+						{
+							if (flag)
+							{
+								sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(); \n");
+							}
+						}
+						else
+						{
+							if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && !((IfaceOrCls)prop.ptype).annot.@params.ContainsKey(Annot.BASEDON))
+							{
+								if (flag)
+								{
+									sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(Class type); \n");
+								}
+							}
+							else
+							{
+								if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.SELECT".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON)))
+								{
+									if (flag)
+									{
+										sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(Class type); \n");
+									}
+								}
+							}
+						}
+					}
+					sb.Append("\n");
+				}
+			}
+			if (nt.annot != null && nt.annot.@params.ContainsKey(Annot.BASEDON) && !"EDMDefinedTypeEnum.SELECT".Equals(Sharpen.Extensions.Get(nt.annot.@params, Annot.BASEDON)) && !"EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(nt.annot.@params, Annot.BASEDON)))
+			{
+				object basedOnType = nt.contstructors[1][0];
+			}
+			if (flag8)
+			{
+				// Enum constants are joined by commas with no trailing semicolon.
+				for (int i = 0; i < ((ClsPredefEnum)nt).items.Length; i++)
+				{
+					sb.Append(((i == 0) ? "  " : ",") + ((ClsPredefEnum)nt).items[i]);
+				}
+				sb.Append("\n\n");
+			}
+			sb.Append("} \n\n");
+		}
+		/// <summary>
+		/// Writes the schema file first, then one file per named interface or class. Predefined
+		/// types are skipped.
+		/// </summary>
+		public override void MakeSources(string folder)
+		{
+			this.WriteModule(folder);
+			foreach (NamedType namedType in this.module.typesByName.Values)
+			{
+				if (namedType is IfaceOrCls && !(namedType is ClsPredef))
+				{
+					this.WriteNamedType(new Sharpen.FilePath(folder, namedType.name + ".java"), (IfaceOrCls)namedType);
+				}
+			}
+		}
+	}
+}
