@@ -77,7 +77,7 @@ namespace Melvedex.Express.express.model
 						{
 							selectedItems.Put(sel.items[i], lst = new AList<NamedItem>());
 						}
-						if (!lst.Contains(sel))
+						if (!lst.Contains(o))
 						{
 							lst.AddItem(o);
 						}

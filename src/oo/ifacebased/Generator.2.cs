@@ -7,8 +7,8 @@ namespace Melvedex.Express.oo.ifacebased{
 		}
 		
 		protected internal override void  TranslateNames(){
-			// In this mapping entities and most defined types become interfaces, while selects
-			// become abstract classes.
+			// In this mapping entities and selects become interfaces, while defined types
+			// become classes.
 			foreach(string name in schema.namedItems.Keys){
 				NamedItem ni=schema.namedItems[name];
 				NamedType nt=null;
@@ -16,13 +16,13 @@ namespace Melvedex.Express.oo.ifacebased{
 				switch(ni.GetNIType()){
 					case NIType.DefTypePrimitive:
 					case NIType.DefTypeEnum:
-						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.CLASS),ni);
 						break;
 					case NIType.DefTypeAggr:
-						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.CLASS),ni);
 						break;
 					case NIType.DefTypeSelect:
-						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.ABSTRACT),ni);
+						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);
 						break;
 					case NIType.Entity:
 						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.IFACE),ni);

@@ -2,7 +2,7 @@ using System;
 using System.Collections.Generic;
 
 namespace Melvedex.Express.oo.ifacebased {
-	public class Generator : Melvedex.Express.oo.Generator {
+	public class AbstractGenerator : Melvedex.Express.oo.Generator {
 
 		protected internal Melvedex.Express.oo.model.Module module;
 		protected internal Dictionary<Melvedex.Express.express.model.NamedItem, Melvedex.Express.oo.model.NamedType> _ni2nt = new Dictionary<Melvedex.Express.express.model.NamedItem, Melvedex.Express.oo.model.NamedType>();
@@ -28,7 +28,7 @@ namespace Melvedex.Express.oo.ifacebased {
 		/// Fills both lookup tables once per process from the parallel arrays. predefEdm holds no
 		/// duplicates, so no entry is overwritten.
 		/// </summary>
-		static Generator() {
+		static AbstractGenerator() {
 			for (int i = 0; i < predefEdm.Length; i++) {
 				edm2OO[predefEdm[i]] = predefOO[i];
 			}
@@ -70,7 +70,7 @@ namespace Melvedex.Express.oo.ifacebased {
 			return attr;
 		}
 
-		public Generator(Melvedex.Express.express.model.Schema schema)
+		public AbstractGenerator(Melvedex.Express.express.model.Schema schema)
 			: base(schema) {
 		}
 

@@ -2,7 +2,7 @@ using System;
 using System.Xml;
 using Melvedex.Express.runtime.impl;
 using System.Collections.Generic;
-using Melvedex.Express.runtime.impl.CommonImportExport;
+using static Melvedex.Express.runtime.impl.CommonImportExport;
 using System.IO;
 
 namespace Melvedex.Express.runtime.basetypes

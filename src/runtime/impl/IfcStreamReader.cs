@@ -2,6 +2,7 @@ using System.Reflection;
 using System;
 using System.IO;
 using System.IO.Compression;
+using Melvedex.Express.runtime.io;
 
 namespace Melvedex.Express.runtime.impl
 {

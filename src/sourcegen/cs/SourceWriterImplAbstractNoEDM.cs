@@ -50,7 +50,7 @@ namespace Melvedex.Express.sourcegen.cs
 			this.WriteAggregatesCreateMethods(stringBuilder, this.aggrInitCode, false);
 			stringBuilder.Append("} \n");
 			stringBuilder.Append("} \n");
-			SourceWriterImplAbstractNoEDM.String2File(new Sharpen.FilePath(folder, this.module.name + "_Impl.cs"), stringBuilder.ToString());
+			this.String2File(new Sharpen.FilePath(folder, this.module.name + "_Impl.cs"), stringBuilder.ToString());
 		}
 		/// <summary>
 		/// Keeps everything up to and including the first '{' and from the first '}' on, swapping

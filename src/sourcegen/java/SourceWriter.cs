@@ -39,7 +39,7 @@ namespace Melvedex.Express.sourcegen.java
 				stringBuilder.Append("    public " + text + " select" + text + "By" + text2 + "(Object value) { return (" + text + ")selectInstancesByHashAttribute(typeof(" + text + "), \"" + text2 + "\", value); } \n");
 			}
 			stringBuilder.Append("  } \n");
-			SourceWriter.String2File(new Sharpen.FilePath(folder, this.module.name + ".java"), stringBuilder.ToString());
+			this.String2File(new Sharpen.FilePath(folder, this.module.name + ".java"), stringBuilder.ToString());
 		}
 		protected internal virtual void WriteNamedType(Sharpen.FilePath _file, IfaceOrCls nt)
 		{
@@ -51,7 +51,7 @@ namespace Melvedex.Express.sourcegen.java
 			stringBuilder.Append("package Melvedex.Express.schemas." + this.module.name + "; \n\n");
 			SourceWriter.AddCommonImports(stringBuilder);
 			this.WriteNamedTypeContent(stringBuilder, nt);
-			SourceWriter.String2File(_file, stringBuilder.ToString());
+			this.String2File(_file, stringBuilder.ToString());
 		}
 		protected internal virtual void WriteAnnot(StringBuilder sb, Annot annot)
 		{

@@ -2,9 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.Diagnostics;
 using System.Reflection;
-using Boolean = java.lang.Boolean;
-using String = java.lang.String;
-using Object = java.lang.Object;
 
 namespace Melvedex.Express.runtime.impl.localedm {
 	/// <summary>

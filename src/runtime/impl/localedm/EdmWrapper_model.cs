@@ -107,8 +107,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateAggr", new object[] { CleanID(instance), CleanID(attributeName) });
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateAggr", new object[] { CleanID(instance), CleanID(attributeName) });
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public long CreateInstance(long modelId, long entityName)
@@ -121,8 +121,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateInstance", new object[] { CleanID(modelId), CleanID(entityName) });
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateInstance", new object[] { CleanID(modelId), CleanID(entityName) });
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public long CreateNestedAggr(long aggregateId)
@@ -135,8 +135,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateNestedAggr", new object[] { CleanID(aggregateId) });
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateNestedAggr", new object[] { CleanID(aggregateId) });
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public long CreateNestedAggrByIndex(long aggregate, long index)
@@ -149,8 +149,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateNestedAggrByIndex", new object[] { CleanID(aggregate), index });
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateNestedAggrByIndex", new object[] { CleanID(aggregate), index });
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public long CreateNestedTypedAggr(long aggrId, long[] typeList, long index = -1)
@@ -163,8 +163,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateNestedTypedAggr", new object[] { CleanID(aggrId), CleanIDs(typeList), index});
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateNestedTypedAggr", new object[] { CleanID(aggrId), CleanIDs(typeList), index});
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public long CreateTypedAggr(long instanceId, long attrName, long[] typeList)
@@ -177,8 +177,8 @@ namespace Melvedex.Express.runtime.impl.localedm {
                 if (OM) { endTR(); } return ret;
             }
 
-			object[] ret = wrapCall(i, "CreateTypedAggr", new object[] { CleanID(instanceId), CleanID(attrName), CleanIDs(typeList) });
-			return MarkIDByIdx((long)ret[0], i);
+			object[] res = wrapCall(i, "CreateTypedAggr", new object[] { CleanID(instanceId), CleanID(attrName), CleanIDs(typeList) });
+			return MarkIDByIdx((long)res[0], i);
 		}
 
         public void DeleteInstanceAndReferences(long instanceId) {

@@ -217,7 +217,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			// After a forced reload only this model stays cached; other models must be opened
 			// again so that they bind to the refreshed ids.
 			modelsById.Clear();
-			modelsById.Add(__model.__getId(), __model);
+			modelsById.Add(__model.__getId(), (ModelType)__model);
 		}
 		if ("CacheInstances".Equals(name))
 		{
@@ -339,7 +339,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			}
 		}
 		if (model.__option != null)
-			foreach (ModelType.OnEntityCreate oec in model.__option)
+			foreach (ModelType.OnEntityCreate oec in (IList<ModelType.OnEntityCreate>)model.__option)
 					oec.entityCreated(schemaType, type, (EntityType)ip);
 		return ip;
 	}
@@ -487,7 +487,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 				{
 					long modelIdAggr = edm.GetInstanceModel((long)val);
 					LocalEDMModel modelAggr = (LocalEDMModel)modelsById[modelIdAggr];
-					si = schemasByFacade.getSchemaType(modelAggr.getFacadeType());
+					si = schemasByFacade.getSchemaType(((ModelType)modelAggr).getFacadeType());
 					ret = si.aggrsByFacade.Values.First().newInst((long)val);
 				}
 				else
@@ -497,7 +497,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			{
 				long modelIdEnt = edm.GetInstanceModel((long)val);
 				LocalEDMModel modelEnt = (LocalEDMModel)modelsById[modelIdEnt];
-				si = schemasByFacade.getSchemaType(modelEnt.getFacadeType());
+				si = schemasByFacade.getSchemaType(((ModelType)modelEnt).getFacadeType());
 				long typeId = edm.GetInstanceType((long)val);
 				ret = newInst(si.getTypeByEDMTypeId(typeId), val);
 			}
