@@ -21,7 +21,7 @@ namespace Melvedex.Express.runtime.impl
 			cp.ReferencedAssemblies.Add("System.Core.dll");
 			// The referenced runtime assembly is assumed to sit in the application's base
 			// directory under its assembly name.
-			cp.ReferencedAssemblies.Add(AppDomain.CurrentDomain.BaseDirectory + this.GetType().Assembly.GetName().Name + ".dll");
+			cp.ReferencedAssemblies.Add(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, this.GetType().Assembly.GetName().Name + ".dll"));
 
 			IDictionary<String,String> compilerInfo = new Dictionary<String,String>();
 			compilerInfo["CompilerVersion"] = "v4.0";
