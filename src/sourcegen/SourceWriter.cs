@@ -75,9 +75,12 @@ namespace Melvedex.Express.sourcegen
 			}
 			// Capitalisation here applies only to the innermost type argument.
 			name = FixGenTypeName(name, removeGenericPrimitives);
-			if (Aggrs != null && prop.aggrs != null)
+			// Each nested aggregate is listed too: "ListType<ListType<long>>" adds "ListType<long>".
+			string nested = name;
+			for (int i = 0; Aggrs != null && prop.aggrs != null && i < prop.aggrs.Length; i++)
 			{
-				Aggrs.Add(name);
+				Aggrs.Add(nested);
+				nested = Sharpen.Runtime.Substring(nested, nested.IndexOf('<') + 1, nested.LastIndexOf('>'));
 			}
 			return name;
 		}

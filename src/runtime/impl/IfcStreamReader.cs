@@ -63,6 +63,7 @@ namespace Melvedex.Express.runtime.impl
       if (offset != 0 || origin != SeekOrigin.Begin) {
         throw new NotImplementedException("No seek in ZIP stream.");
       }
+      srcStream.Seek(0, SeekOrigin.Begin);
       stream = initZip(srcStream, GZip);
       return 0;
     }
