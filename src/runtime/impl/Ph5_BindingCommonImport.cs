@@ -649,7 +649,7 @@ namespace Melvedex.Express.runtime.impl
 				if (end == -1 || (next!=-1 && next < end))
 				{ //dont have a end
 					if (next == -1) s += "</P>";
-					else s = s.Substring(0,end) + "</P>" + s.Substring(end);
+					else s = s.Substring(0,next) + "</P>" + s.Substring(next);
 				}
 			}
 			return s;
