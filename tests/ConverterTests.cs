@@ -9,22 +9,60 @@ namespace Melvedex.Express.Tests
 {
 	public class ConverterTests
 	{
-		static string Run(string generator, string options = null)
+		static string Run(params string[] generatorAndOptions)
 		{
 			string outDir = Path.Combine(Path.GetTempPath(), "conv_" + Guid.NewGuid().ToString("N"));
+			string[] args = new string[2 + generatorAndOptions.Length];
+			args[0] = "data/SHOP.xml";
+			args[1] = outDir;
+			generatorAndOptions.CopyTo(args, 2);
 			Converter converter = new Converter();
-			converter.Run(converter.Config(options == null ? new[] { "data/SHOP.xml", outDir, generator } : new[] { "data/SHOP.xml", outDir, generator, options }));
+			converter.Run(converter.Config(args));
 			return outDir;
 		}
 
-		[Fact]
-		public void IfacebasedWritesSourcesAndCompilesTheLibrary()
+		static Assembly Library(string outDir)
 		{
-			string outDir = Run("ifacebased");
+			return Assembly.Load(File.ReadAllBytes(Path.Combine(outDir, "SHOP.dll")));
+		}
+
+		[Theory]
+		[InlineData("ifacebased")]
+		[InlineData("abstractbased")]
+		public void WritesSourcesAndCompilesTheLibrary(string generator)
+		{
+			string outDir = Run(generator);
 			Assert.True(File.Exists(Path.Combine(outDir, "java", "Product.java")));
-			Assert.True(File.Exists(Path.Combine(outDir, "cs", "noedm", "Product_Impl.cs")));
-			Type product = Assembly.LoadFile(Path.Combine(outDir, "SHOP.dll")).GetType("Melvedex.Express.schemas.SHOP.Product");
-			Assert.True(product.IsInterface);
+			foreach (string folder in new[] { "dummy", "impl", "noedm" })
+			{
+				Assert.True(File.Exists(Path.Combine(outDir, "cs", folder, "Product_Impl.cs")));
+			}
+			Type product = Library(outDir).GetType("Melvedex.Express.schemas.SHOP.Product");
+			Assert.Equal(generator == "ifacebased", product.IsInterface);
+			Assert.Equal(generator == "abstractbased", product.IsAbstract && product.IsClass);
+		}
+
+		[Fact]
+		public void OptionsChangeTheGeneratedMembers()
+		{
+			Assembly plain = Library(Run("ifacebased", "ExtModel"));
+			Assembly all = Library(Run("ifacebased", "SimplifyDT,ExtJava,ExtModel,ExtProperties,New,NewIfNull,Cast,NoNull,HashAttributes(Product.Code)"));
+			Assert.Null(plain.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
+			Assert.NotNull(all.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
+			Assert.Equal("Price", plain.GetType("Melvedex.Express.schemas.SHOP.Product").GetProperty("Price").PropertyType.Name);
+			Assert.Equal(typeof(double?), all.GetType("Melvedex.Express.schemas.SHOP.Product").GetProperty("Price").PropertyType);
+			string properties = "Melvedex.Express.schemas.SHOP.extensions.properties.SHOP_ExtensionsProperties";
+			Assert.NotNull(all.GetType(properties).GetMethod("Tags_noNull"));
+			Assert.Null(plain.GetType(properties).GetMethod("Tags_noNull"));
+		}
+
+		[Fact]
+		public void WrongArgumentCountGivesTheUsage()
+		{
+			string outDir = Path.Combine(Path.GetTempPath(), "conv_" + Guid.NewGuid().ToString("N"));
+			Exception e = Assert.ThrowsAny<Exception>(() => new Converter().Config(new[] { "data/SHOP.xml", outDir }));
+			Assert.StartsWith("Usage: Test  xml_input_file  base_out_folder", e.Message);
+			Assert.False(Directory.Exists(outDir));
 		}
 	}
 }
