@@ -31,7 +31,7 @@ namespace Melvedex.Express.Tests
 		[Fact]
 		public void NullDeserializerCountsWithoutAModel()
 		{
-			SHOP model = NoEdmTests.NewModel();
+			SHOP model = ModelTests.NewModel();
 			TextWriter console = Console.Out;
 			StringWriter output = new StringWriter();
 			Console.SetOut(output);
@@ -54,7 +54,7 @@ namespace Melvedex.Express.Tests
 		public void DocDeserializerWritesEntitiesAsCsv()
 		{
 			MemoryStream csv = new MemoryStream();
-			IFCDOCSTEPDeserializer doc = new IFCDOCSTEPDeserializer(NoEdmTests.NewModel(), csv);
+			IFCDOCSTEPDeserializer doc = new IFCDOCSTEPDeserializer(ModelTests.NewModel(), csv);
 			using (Stream file = File.OpenRead("data/doc.stp"))
 			{
 				Assert.Equal(1, doc.deserialize(file));

@@ -25,7 +25,7 @@ namespace Melvedex.Express.runtime.impl.localedm {
 
 		public bool hasObjsIds(object type, long ID = 0)
 		{
-            if (ID != 0)
+            if (ID2Idx(ID) != 0)
             {
                 return _objsids[ID2Idx(ID)].ContainsKey(type);
             }

@@ -508,7 +508,7 @@ namespace Melvedex.Express.runtime.impl.localedm {
 
 			object[] ret = wrapCall(i, "edmiGetHashedAttrInstance", new object[] 
                 { CleanID(modelId), CleanID(attributeName), attrStringValue, (long)CleanObj(attrIntegerValue)});
-			instance = MarkIDByIdx((long)ret[1], i);
+			instance = (long)MarkObjByIdx(ret[1], i);
 			return (long)ret[0];
 		}
 

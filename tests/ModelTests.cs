@@ -9,11 +9,19 @@ using Xunit;
 
 namespace Melvedex.Express.Tests
 {
-	public class NoEdmTests
+	public class ModelTests
 	{
-		internal static SHOP NewModel(string impl = "noedm", object[] parameters = null)
+		static ModelTests()
 		{
-			return (SHOP)ModelType.getModelFactory(impl).getModelInstance(typeof(SHOP), parameters);
+			Environment.SetEnvironmentVariable("EDMINET_SCHEMAS", "data");
+		}
+
+		internal static SHOP NewModel(string impl = "noedm")
+		{
+			string model = Guid.NewGuid().ToString("N");
+			object[] parameters = impl == "localedm" ? new object[] { "TestRepository", model }
+				: impl == "remote" ? new object[] { "localhost:4000/user/group/password", "TestRepository", model } : null;
+			return (SHOP)ModelType.getModelFactory(impl == "remote" ? "localedm" : impl).getModelInstance(typeof(SHOP), parameters);
 		}
 
 		internal static Product Fill(SHOP model)
@@ -51,28 +59,34 @@ namespace Melvedex.Express.Tests
 			if (nested) Assert.Equal(1.5, p.Corners.getByIndex(1));
 			Assert.Equal(new long[] { 3 }, p.Codes.ToArray());
 			Assert.Equal(new[] { 0.5 }, p.Shape.Value.ToArray());
-			Assert.Same(p, p.Owner.Products.Single());
+			Assert.Equal(p, p.Owner.Products.Single());
 			Assert.True(p.Owner.Open);
 		}
 
-		[Fact]
-		public void CreatesSetsAndReadsEveryKindOfValue()
+		[Theory]
+		[InlineData("noedm")]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void CreatesSetsAndReadsEveryKindOfValue(string impl)
 		{
-			SHOP model = NewModel();
+			SHOP model = NewModel(impl);
 			Fill(model);
 			AssertFilled(model);
 		}
 	
-		[Fact]
-		public void SelectsLooksUpAndDeletes()
+		[Theory]
+		[InlineData("noedm")]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void SelectsLooksUpAndDeletes(string impl)
 		{
-			SHOP model = NewModel();
+			SHOP model = NewModel(impl);
 			Product p = Fill(model);
 			Assert.Single(model.selectInstances<Party>(true));
 			Assert.Empty(model.selectInstances<Party>(false));
-			Assert.Same(p, model.selectProductByCode("P1"));
+			Assert.Equal(p, model.selectProductByCode("P1"));
 			Assert.Null(model.selectProductByCode("none"));
-			Assert.Same(p, model.findInstanceByKey(p.getEntityKey()));
+			Assert.Equal(p, model.findInstanceByKey(p.getEntityKey()));
 			model.delete(p.Owner);
 			Assert.Null(p.Owner);
 			model.delete(p);
@@ -122,10 +136,13 @@ namespace Melvedex.Express.Tests
 			AssertFilled(back, false);
 		}
 
-		[Fact]
-		public void ValidatesModelsAndInstances()
+		[Theory]
+		[InlineData("noedm")]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void ValidatesModelsAndInstances(string impl)
 		{
-			SHOP model = NewModel();
+			SHOP model = NewModel(impl);
 			Product p = Fill(model);
 			Assert.True(model.Validate(false).success());
 			Product bad = model.newProduct(Code: "P3");
@@ -134,20 +151,23 @@ namespace Melvedex.Express.Tests
 			Assert.False(result.success());
 			dynamic error = result.validation_error_instance();
 			dynamic missing = error.errors.getByIndex(0);
-			Assert.Same(bad, missing.instance);
+			Assert.Equal(bad, missing.instance);
 			Assert.Equal(new[] { "Price", "Colour" }, ((System.Collections.IEnumerable)missing.attributes).Cast<dynamic>().Select(a => (string)a.name).ToArray());
 			Assert.False(model.Validate(true).success());
 		}
 
-		[Fact]
-		public void ImportsModelsAndInstances()
+		[Theory]
+		[InlineData("noedm")]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void ImportsModelsAndInstances(string impl)
 		{
 			SHOP model = NewModel();
 			Product p = Fill(model);
-			SHOP copy = NewModel();
+			SHOP copy = NewModel(impl);
 			Assert.True(copy.Import(model) > 0);
 			AssertFilled(copy);
-			SHOP single = NewModel();
+			SHOP single = NewModel(impl);
 			Product q = (Product)single.Import(p);
 			Assert.NotSame(p, q);
 			Assert.Equal("Corner", q.Owner.Name.Value);

@@ -1,0 +1,89 @@
+using System;
+using System.IO;
+using System.Linq;
+using Melvedex.Express.runtime.basetypes;
+using Melvedex.Express.schemas.SHOP;
+using Melvedex.Express.schemas.SHOP.extensions.model;
+using Xunit;
+
+namespace Melvedex.Express.Tests
+{
+	public class LocalEdmTests
+	{
+		static LocalEdmTests()
+		{
+			Environment.SetEnvironmentVariable("EDMINET_SCHEMAS", "data");
+		}
+
+		[Theory]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void ExportsAndImportsThroughTheEngine(string impl)
+		{
+			SHOP model = ModelTests.NewModel(impl);
+			Product p = ModelTests.Fill(model);
+			string step = ModelTests.TempFile(".stp");
+			model.ExportSTEP(step, false, false);
+			ModelTests.AssertFilled(ReadInto("noedm", m => m.ImportSTEP(step, false, false)));
+			model.ExportSTEP(step, true, false);
+			ModelTests.AssertFilled(ReadInto(impl, m => m.ImportSTEP(step, true, false)));
+			Assert.ThrowsAny<Exception>(() => model.ExportSTEP(step, true, true));
+			p.Grid = null;
+			p.Corners = null;
+			string xml = ModelTests.TempFile(".xml");
+			model.ExportXML(xml, true, false);
+			ModelTests.AssertFilled(ReadInto(impl, m => m.ImportXML(xml, true, false)), false);
+			model.ExportXML(xml, false, false);
+			ModelTests.AssertFilled(ReadInto("noedm", m => m.ImportXML(xml, false, false)), false);
+		}
+
+		static SHOP ReadInto(string impl, Action<SHOP> import)
+		{
+			SHOP model = ModelTests.NewModel(impl);
+			import(model);
+			return model;
+		}
+
+		[Fact]
+		public void RollbackUndoesWhatWasWritten()
+		{
+			SHOP model = ModelTests.NewModel("localedm");
+			Product kept = model.newProduct(Code: "K", Price: 1.0, Colour: ColourEnum.RED);
+			var t = ModelType.Transaction.startTransaction(new ModelType[] { model });
+			kept.Code = "changed";
+			model.newProduct(Code: "N");
+			t.rollbackTransaction();
+			Assert.Equal("K", model.selectInstances<Product>().Single().Code);
+			t = ModelType.Transaction.startTransaction(new ModelType[] { model });
+			kept.Code = "committed";
+			t.commitTransaction();
+			Assert.Equal("committed", kept.Code);
+		}
+
+		[Fact]
+		public void RemoteModelsRefuseRollback()
+		{
+			SHOP model = ModelTests.NewModel("remote");
+			var t = ModelType.Transaction.startTransaction(new ModelType[] { model });
+			model.newProduct(Code: "R");
+			Assert.Equal("Rollback for remote model not implemened", Assert.ThrowsAny<Exception>(() => t.rollbackTransaction()).Message);
+			Assert.Equal("R", model.selectInstances<Product>().Single().Code);
+		}
+
+		[Theory]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void ValuesFromAnotherModelAreCopiedIn(string impl)
+		{
+			SHOP memory = ModelTests.NewModel();
+			Shop shop = memory.newShop(Name: "Elsewhere");
+			SHOP model = ModelTests.NewModel(impl);
+			Product p = model.newProduct(Code: "C", Owner: shop);
+			p.Tags = memory.newProduct(Tags: new[] { "x", "y" }).Tags;
+			Assert.Equal("Elsewhere", p.Owner.Name.Value);
+			Assert.NotEqual<object>(shop, p.Owner);
+			Assert.Equal(2, model.selectInstances<EntityType>().Count());
+			Assert.Equal(new[] { "x", "y" }, p.Tags.ToArray());
+		}
+	}
+}
