@@ -175,12 +175,31 @@ namespace Melvedex.Express.Tests
 		}
 
 		[Fact]
+		public void ImportRefusesBrokenFiles()
+		{
+			SHOP model = NewModel();
+			Assert.Throws<System.Collections.Generic.KeyNotFoundException>(() => model.ImportSTEP("data/undefined.stp", false, false));
+			Assert.Equal(-1, model.ImportXML("data/SHOP.xml", false, false));
+		}
+
+		[Theory]
+		[InlineData("noedm")]
+		[InlineData("localedm")]
+		public void ArraysRefuseAppends(string impl)
+		{
+			Product p = NewModel(impl).newProduct(Code: "A");
+			Assert.Equal("Can't add to Array", Assert.ThrowsAny<Exception>(() => p.Corners_new().add(1.0)).Message);
+		}
+
+		[Fact]
 		public void CommitsTransactionsAndRefusesRollback()
 		{
 			SHOP model = NewModel();
 			var t = ModelType.Transaction.startTransaction(new ModelType[] { model });
+			Assert.Equal("Already started", Assert.ThrowsAny<Exception>(() => ModelType.Transaction.startTransaction(new ModelType[] { model })).Message);
 			Fill(model);
 			t.commitTransaction();
+			Assert.Equal("Not started", Assert.ThrowsAny<Exception>(() => t.commitTransaction()).Message);
 			Assert.Equal(2, model.selectInstances<Product>().Count());
 			t = ModelType.Transaction.startTransaction(new ModelType[] { model });
 			Assert.Equal("Not implemented", Assert.ThrowsAny<Exception>(() => t.rollbackTransaction()).Message);
