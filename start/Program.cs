@@ -10,16 +10,18 @@ namespace Melvedex.Express
 		public static int Main(string[] args)
 		{
 			Converter converter = new Converter();
+			Converter.Params config;
 			try
 			{
-				converter.Run(converter.Config(args));
-				return 0;
+				config = converter.Config(args);
 			}
 			catch (Exception e)
 			{
-				Console.Error.WriteLine(e);
+				Console.Error.WriteLine(e.Message);
 				return 1;
 			}
+			converter.Run(config);
+			return 0;
 		}
 	}
 }
