@@ -10,11 +10,6 @@ namespace Melvedex.Express.Tests
 {
 	public class LocalEdmTests
 	{
-		static LocalEdmTests()
-		{
-			Environment.SetEnvironmentVariable("EDMINET_SCHEMAS", "data");
-		}
-
 		[Theory]
 		[InlineData("localedm")]
 		[InlineData("remote")]

@@ -74,6 +74,16 @@ namespace Melvedex.Express.Tests
 			AssertFilled(model);
 		}
 	
+		[Fact]
+		public void BuildsLazyInversesWhenRead()
+		{
+			SHOP model = NewModel();
+			model.setOption(ModelType.Option_LazyInverses, true);
+			Fill(model);
+			AssertFilled(model);
+			Assert.Equal(true, model.getOption(ModelType.Option_LazyInverses));
+		}
+
 		[Theory]
 		[InlineData("noedm")]
 		[InlineData("localedm")]

@@ -576,7 +576,7 @@ namespace Melvedex.Express.runtime.impl.noedm
                         if (containsOrEqual(va, __inst))
                         {
                             ListData ld = (ListData)((NoEDMObject)l).__getData();
-                            ld.Add(__inst);
+                            ld.Add(inst);
                         }
                     }
 
