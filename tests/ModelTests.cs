@@ -41,7 +41,7 @@ namespace Melvedex.Express.Tests
 			corners.setByIndex(1, 1.5);
 			p.Codes_new().add(3);
 			p.Shape_new().Value.add(0.5);
-			model.newProduct(Code: "P2", Price: 1.0, Colour: ColourEnum.RED);
+			p.Alternatives_new().add(model.newProduct(Code: "P2", Price: 1.0, Colour: ColourEnum.RED));
 			return p;
 		}
 
@@ -61,6 +61,7 @@ namespace Melvedex.Express.Tests
 			Assert.Equal(new[] { 0.5 }, p.Shape.Value.ToArray());
 			Assert.Equal(p, p.Owner.Products.Single());
 			Assert.True(p.Owner.Open);
+			Assert.Equal("P2", p.Alternatives.Single().Code);
 		}
 
 		[Theory]
@@ -99,7 +100,8 @@ namespace Melvedex.Express.Tests
 			Assert.Equal(p, model.findInstanceByKey(p.getEntityKey()));
 			model.delete(p.Owner);
 			Assert.Null(p.Owner);
-			model.delete(p);
+			model.delete(p.Alternatives.Single());
+			Assert.Empty(p.Alternatives);
 			Assert.Single(model.selectInstances<Product>());
 			model.deleteAll();
 			Assert.Empty(model.selectInstances<EntityType>());

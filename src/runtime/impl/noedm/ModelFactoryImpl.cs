@@ -1436,7 +1436,7 @@ namespace Melvedex.Express.runtime.impl.noedm
                                 {
                                     if (typeof(Aggregate).IsAssignableFrom(t2) && !typeof(Aggregate).Equals(t2))
                                     {
-                                        t2 = t2.GetGenericTypeDefinition().GetGenericArguments()[0];
+                                        t2 = t2.GetGenericArguments()[0];
                                     }
                                     else if (typeof(DefinedTypeAggregate).IsAssignableFrom(t2))
                                     {
