@@ -28,7 +28,7 @@ namespace Melvedex.edmiNET
 		public static void Write(long model, Stream stream)
 		{
 			List<long> instances = Database.InstancesOf(model).ToList();
-			Dictionary<long, string> names = instances.ToDictionary(id => id, id => "i" + (instances.IndexOf(id) + 1));
+			Dictionary<long, string> names = instances.Select((id, i) => new { id, i }).ToDictionary(x => x.id, x => "i" + (x.i + 1));
 			Model m = Database.Get<Model>(model);
 			using (XmlWriter xml = XmlWriter.Create(stream, new XmlWriterSettings { Indent = true }))
 			{
