@@ -45,7 +45,7 @@ namespace Melvedex.Express.Tests
 			return p;
 		}
 
-		internal static void AssertFilled(SHOP model, bool nested = true)
+		internal static void AssertFilled(SHOP model, bool gridAndCorners = true)
 		{
 			Product p = model.selectInstances<Product>().Single(x => x.Code == "P1");
 			Assert.Equal(2.5, p.Price.Value);
@@ -55,8 +55,8 @@ namespace Melvedex.Express.Tests
 			Assert.Equal(4L, p.Count);
 			Assert.Equal(LogicalType.UNKNOWN, p.Fresh);
 			Assert.Equal(new[] { "a", "b" }, p.Tags.ToArray());
-			if (nested) Assert.Equal(new long[] { 7, 8 }, p.Grid.getFirst().ToArray());
-			if (nested) Assert.Equal(1.5, p.Corners.getByIndex(1));
+			if (gridAndCorners) Assert.Equal(new long[] { 7, 8 }, p.Grid.getFirst().ToArray());
+			if (gridAndCorners) Assert.Equal(1.5, p.Corners.getByIndex(1));
 			Assert.Equal(new long[] { 3 }, p.Codes.ToArray());
 			Assert.Equal(new[] { 0.5 }, p.Shape.Value.ToArray());
 			Assert.Equal(p, p.Owner.Products.Single());
@@ -74,7 +74,7 @@ namespace Melvedex.Express.Tests
 			Fill(model);
 			AssertFilled(model);
 		}
-	
+
 		[Fact]
 		public void BuildsLazyInversesWhenRead()
 		{
