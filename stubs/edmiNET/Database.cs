@@ -71,7 +71,6 @@ namespace Melvedex.edmiNET
 		public static readonly Dictionary<long, object> Objects = new Dictionary<long, object>();
 		private static readonly Dictionary<object, long> ids = new Dictionary<object, long>();
 		private static readonly Dictionary<string, Schema> schemas = new Dictionary<string, Schema>(StringComparer.OrdinalIgnoreCase);
-		private static readonly Dictionary<Attr, Entity> attrOwners = new Dictionary<Attr, Entity>();
 		private static Dictionary<long, object> snapshot;
 		private static HashSet<long> snapshotModels;
 
@@ -132,13 +131,6 @@ namespace Melvedex.edmiNET
 				}
 				schema = new Melvedex.Express.express.expxml.SchemaReader(file).GetSchema();
 			}
-			foreach (Entity e in schema.namedItems.Values.OfType<Entity>())
-			{
-				foreach (Attr a in e.attrs)
-				{
-					attrOwners[a] = e;
-				}
-			}
 			schemas.Add(name, schema);
 			return schema;
 		}
@@ -151,11 +143,6 @@ namespace Melvedex.edmiNET
 				throw new Exception("No " + name + " in schema " + schema.name);
 			}
 			return item;
-		}
-
-		public static Entity OwnerOf(Attr a)
-		{
-			return attrOwners[a];
 		}
 
 		public static bool IsSubtypeOf(Entity e, Entity super)
