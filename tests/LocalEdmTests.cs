@@ -24,7 +24,6 @@ namespace Melvedex.Express.Tests
 			ModelTests.AssertFilled(ReadInto(impl, m => m.ImportSTEP(step, true, false)));
 			Assert.ThrowsAny<Exception>(() => model.ExportSTEP(step, true, true));
 			p.Grid = null;
-			p.Corners = null;
 			string xml = ModelTests.TempFile(".xml");
 			model.ExportXML(xml, true, false);
 			ModelTests.AssertFilled(ReadInto(impl, m => m.ImportXML(xml, true, false)), false);

@@ -38,6 +38,7 @@ namespace Melvedex.Express.Tests
 			row.add(7);
 			row.add(8);
 			var corners = p.Corners_new();
+			corners.setByIndex(0, 0.5);
 			corners.setByIndex(1, 1.5);
 			p.Codes_new().add(3);
 			p.Shape_new().Value.add(0.5);
@@ -45,7 +46,7 @@ namespace Melvedex.Express.Tests
 			return p;
 		}
 
-		internal static void AssertFilled(SHOP model, bool gridAndCorners = true)
+		internal static void AssertFilled(SHOP model, bool grid = true)
 		{
 			Product p = model.selectInstances<Product>().Single(x => x.Code == "P1");
 			Assert.Equal(2.5, p.Price.Value);
@@ -55,8 +56,8 @@ namespace Melvedex.Express.Tests
 			Assert.Equal(4L, p.Count);
 			Assert.Equal(LogicalType.UNKNOWN, p.Fresh);
 			Assert.Equal(new[] { "a", "b" }, p.Tags.ToArray());
-			if (gridAndCorners) Assert.Equal(new long[] { 7, 8 }, p.Grid.getFirst().ToArray());
-			if (gridAndCorners) Assert.Equal(1.5, p.Corners.getByIndex(1));
+			if (grid) Assert.Equal(new long[] { 7, 8 }, p.Grid.getFirst().ToArray());
+			Assert.Equal(new double?[] { 0.5, 1.5 }, new[] { p.Corners.getByIndex(0), p.Corners.getByIndex(1) });
 			Assert.Equal(new long[] { 3 }, p.Codes.ToArray());
 			Assert.Equal(new[] { 0.5 }, p.Shape.Value.ToArray());
 			Assert.Equal(p, p.Owner.Products.Single());
@@ -125,6 +126,9 @@ namespace Melvedex.Express.Tests
 			model.ExportSTEP(file, zipped, rawCompressed);
 			SHOP back = NewModel();
 			back.ImportSTEP(zipped && !rawCompressed ? Path.ChangeExtension(file, ".zip") : file, zipped, rawCompressed);
+			if (zipped && !rawCompressed)
+				using (var zip = new ICSharpCode.SharpZipLib.Zip.ZipFile(Path.ChangeExtension(file, ".zip")))
+					Assert.Equal(Path.GetFileName(file), zip[0].Name);
 			AssertFilled(back);
 			user_defined_entity ude = back.selectInstances<user_defined_entity>().Single();
 			Assert.Equal("NOTE", ude.Name);
@@ -140,7 +144,6 @@ namespace Melvedex.Express.Tests
 			SHOP model = NewModel();
 			Product p = Fill(model);
 			p.Grid = null;
-			p.Corners = null;
 			string file = TempFile(".xml");
 			model.ExportXML(file, zipped, rawCompressed);
 			SHOP back = NewModel();

@@ -101,7 +101,7 @@ namespace Melvedex.Express.runtime.impl
         // For zip output the file name changes to .zip, and the entry inside keeps the original
         // name with its extension. For example, C:\a\m.ifc gives m.ifc inside C:\a\m.zip.
         if (zipped && ! rawCompressed && fileName != null) { //CHANGE name after zipping to zip extension, keep arch name for content
-          var pos = fileName.LastIndexOf('\\');
+          var pos = fileName.LastIndexOf(Path.DirectorySeparatorChar);
           var last =  fileName.LastIndexOf('.');
           singleEntryName = pos == -1 ? fileName : fileName.Substring(pos + 1, fileName.Length - pos - 1);
           if (last != -1 && last > pos) fileName = fileName.Substring(0, last) + ".zip";

@@ -144,14 +144,17 @@ public class IsoP28XmlDeserializer : CommonImportExport {
 		object valO = DTAggr2Aggr(colObj);
 		Type valT = ((Melvedex.Express.runtime.basetypes.Aggregate)valO).getFacadeType().GetGenericArguments()[0];
 		// Space-separated text gives primitive items; each non-empty token is appended at index
-		// -1, so runs of spaces add no items.
+		// -1, or for an array set at the next position counted from 0, so runs of spaces add no
+		// items.
+		bool isArray = ((Melvedex.Express.runtime.basetypes.Aggregate)valO).getAggregateKind() == AggregateKind.Array;
+		int next = 0;
 		if ((valS = readText()) != null) {
 			string[] splitA = valS.Split(new char[] { ' ' });
 			foreach (string elS in splitA)
-				if (elS.Length > 0) ((Melvedex.Express.runtime.basetypes.Aggregate)valO).setByIndex(-1, hlp_String2Obj(elS, valT));
+				if (elS.Length > 0) ((Melvedex.Express.runtime.basetypes.Aggregate)valO).setByIndex(isArray ? next++ : -1, hlp_String2Obj(elS, valT));
 		} else {
 			object elO = null;
-			while ((elO = fix_DefTypes(readClass(), valT)) != null) ((Melvedex.Express.runtime.basetypes.Aggregate)valO).setByIndex(-1, elO);
+			while ((elO = fix_DefTypes(readClass(), valT)) != null) ((Melvedex.Express.runtime.basetypes.Aggregate)valO).setByIndex(isArray ? next++ : -1, elO);
 		}
 		return colObj;
 	}

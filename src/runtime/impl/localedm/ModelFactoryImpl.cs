@@ -518,6 +518,10 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			{//2001-29-01T23:59:59+0200
 				ret = (long)val == 0 ? null : (DateTime?)PackedDate2DateTime((long)val);
 			}
+			else if (Nullable.GetUnderlyingType(ptype) != null && Nullable.GetUnderlyingType(ptype).IsEnum)
+			{
+				ret = Enum.Parse(Nullable.GetUnderlyingType(ptype), (string)val, true);
+			}
 			else
 				ret = val;
 		}
@@ -705,6 +709,10 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			else if (typeof(DateTime?).IsAssignableFrom(ptype))
 			{
 				ret = DateTime2PackedDate((DateTime?)val);
+			}
+			else if (Nullable.GetUnderlyingType(ptype) != null && Nullable.GetUnderlyingType(ptype).IsEnum)
+			{
+				ret = val.ToString();
 			}
 			else
 				ret = val;
