@@ -26,6 +26,8 @@ namespace Melvedex.Express.Tests
 			return Assembly.Load(File.ReadAllBytes(Path.Combine(outDir, "SHOP.dll")));
 		}
 
+		internal static readonly Lazy<Assembly> Simplified = new Lazy<Assembly>(() => Library(Run("ifacebased", "SimplifyDT,ExtJava,ExtModel,ExtProperties,New,NewIfNull,Cast,NoNull,HashAttributes(Product.Code)")));
+
 		[Theory]
 		[InlineData("ifacebased")]
 		[InlineData("abstractbased")]
@@ -46,7 +48,7 @@ namespace Melvedex.Express.Tests
 		public void OptionsChangeTheGeneratedMembers()
 		{
 			Assembly plain = Library(Run("ifacebased", "ExtModel"));
-			Assembly all = Library(Run("ifacebased", "SimplifyDT,ExtJava,ExtModel,ExtProperties,New,NewIfNull,Cast,NoNull,HashAttributes(Product.Code)"));
+			Assembly all = Simplified.Value;
 			Assert.Null(plain.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
 			Assert.NotNull(all.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
 			Assert.Equal("Price", plain.GetType("Melvedex.Express.schemas.SHOP.Product").GetProperty("Price").PropertyType.Name);

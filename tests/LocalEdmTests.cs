@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using Melvedex.Express.runtime.basetypes;
 using Melvedex.Express.schemas.SHOP;
 using Melvedex.Express.schemas.SHOP.extensions.model;
@@ -29,6 +30,26 @@ namespace Melvedex.Express.Tests
 			ModelTests.AssertFilled(ReadInto(impl, m => m.ImportXML(xml, true, false)), false);
 			model.ExportXML(xml, false, false);
 			ModelTests.AssertFilled(ReadInto("noedm", m => m.ImportXML(xml, false, false)), false);
+		}
+
+		[Theory]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void ReadsAndWritesSimplifiedEnumerations(string impl)
+		{
+			SHOP memory = ModelTests.NewModel();
+			memory.newProduct(Code: "E", Colour: ColourEnum.GREEN);
+			string step = ModelTests.TempFile(".stp");
+			memory.ExportSTEP(step, false, false);
+			Type product = ConverterTests.Simplified.Value.GetType("Melvedex.Express.schemas.SHOP.Product");
+			ModelType model = ModelTests.NewModel(ConverterTests.Simplified.Value.GetType("Melvedex.Express.schemas.SHOP.SHOP"), impl);
+			model.ImportSTEP(step, false, false);
+			PropertyInfo colour = product.GetProperty("Colour");
+			EntityType p = model.selectInstances<EntityType>().Single();
+			Assert.Equal("GREEN", colour.GetValue(p).ToString());
+			colour.SetValue(p, Enum.Parse(Nullable.GetUnderlyingType(colour.PropertyType), "RED"));
+			model.ExportSTEP(step, false, false);
+			Assert.Contains("'E',$,.RED.,", File.ReadAllText(step));
 		}
 
 		static SHOP ReadInto(string impl, Action<SHOP> import)

@@ -18,10 +18,15 @@ namespace Melvedex.Express.Tests
 
 		internal static SHOP NewModel(string impl = "noedm")
 		{
+			return (SHOP)NewModel(typeof(SHOP), impl);
+		}
+
+		internal static ModelType NewModel(Type schema, string impl)
+		{
 			string model = Guid.NewGuid().ToString("N");
 			object[] parameters = impl == "localedm" ? new object[] { "TestRepository", model }
 				: impl == "remote" ? new object[] { "localhost:4000/user/group/password", "TestRepository", model } : null;
-			return (SHOP)ModelType.getModelFactory(impl == "remote" ? "localedm" : impl).getModelInstance(typeof(SHOP), parameters);
+			return (ModelType)ModelType.getModelFactory(impl == "remote" ? "localedm" : impl).getModelInstance(schema, parameters);
 		}
 
 		internal static Product Fill(SHOP model)
