@@ -26,7 +26,9 @@ namespace Melvedex.Express.Tests
 			return Assembly.Load(File.ReadAllBytes(Path.Combine(outDir, "SHOP.dll")));
 		}
 
-		internal static readonly Lazy<Assembly> Simplified = new Lazy<Assembly>(() => Library(Run("ifacebased", "SimplifyDT,ExtJava,ExtModel,ExtProperties,New,NewIfNull,Cast,NoNull,HashAttributes(Product.Code)")));
+		static readonly Lazy<string> SimplifiedDir = new Lazy<string>(() => Run("ifacebased", "SimplifyDT,ExtJava,ExtModel,ExtProperties,New,NewIfNull,Cast,NoNull,HashAttributes(Product.Code)"));
+
+		internal static readonly Lazy<Assembly> Simplified = new Lazy<Assembly>(() => Library(SimplifiedDir.Value));
 
 		[Theory]
 		[InlineData("ifacebased")]
@@ -39,9 +41,22 @@ namespace Melvedex.Express.Tests
 			{
 				Assert.True(File.Exists(Path.Combine(outDir, "cs", folder, "Product_Impl.cs")));
 			}
-			Type product = Library(outDir).GetType("Melvedex.Express.schemas.SHOP.Product");
+			Assembly library = Library(outDir);
+			Type product = library.GetType("Melvedex.Express.schemas.SHOP.Product");
 			Assert.Equal(generator == "ifacebased", product.IsInterface);
 			Assert.Equal(generator == "abstractbased", product.IsAbstract && product.IsClass);
+			// A select based on another select extends it; a list of lists nests its element type.
+			Assert.Equal(library.GetType("Melvedex.Express.schemas.SHOP.Measure"), library.GetType("Melvedex.Express.schemas.SHOP.Dimension").GetInterfaces()[0]);
+			Assert.Equal("ListType`1", library.GetType("Melvedex.Express.schemas.SHOP.Matrix").BaseType.GetGenericArguments()[1].Name);
+		}
+
+		[Fact]
+		public void TranslatesADefinedTypeBasedOnAnEntity()
+		{
+			string file = Path.Combine(Path.GetTempPath(), "STORE_" + Guid.NewGuid().ToString("N") + ".xml");
+			File.WriteAllText(file, "<express><schema name=\"STORE\"><type name=\"Store\"><typename name=\"Shop\"/></type><entity name=\"Shop\"/></schema></express>");
+			oo.model.Module module = new oo.ifacebased.Generator(new express.expxml.SchemaReader(file).GetSchema()).GetModule();
+			Assert.Equal("Shop", ((oo.model.IfaceOrCls)module.typesByName["Store"]).extend[0].name);
 		}
 
 		[Fact]
@@ -51,6 +66,7 @@ namespace Melvedex.Express.Tests
 			Assembly all = Simplified.Value;
 			Assert.Null(plain.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
 			Assert.NotNull(all.GetType("Melvedex.Express.schemas.SHOP.SHOP").GetMethod("selectProductByCode"));
+			Assert.Contains("selectInstancesByHashAttribute(Product.class, \"Code\", value)", File.ReadAllText(Path.Combine(SimplifiedDir.Value, "java", "SHOP.java")));
 			Assert.Equal("Price", plain.GetType("Melvedex.Express.schemas.SHOP.Product").GetProperty("Price").PropertyType.Name);
 			Assert.Equal(typeof(double?), all.GetType("Melvedex.Express.schemas.SHOP.Product").GetProperty("Price").PropertyType);
 			string properties = "Melvedex.Express.schemas.SHOP.extensions.properties.SHOP_ExtensionsProperties";

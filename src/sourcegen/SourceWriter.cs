@@ -119,9 +119,8 @@ namespace Melvedex.Express.sourcegen
 		{
 			if (options.IndexOf("HashAttributes(") != -1)
 			{
-				// The end position is the first ")" anywhere in options, so this assumes no
-				// earlier ")" appears.
-				return Sharpen.Runtime.Substring(options, options.IndexOf("HashAttributes(") + "HashAttributes(".Length, options.IndexOf(")"));
+				// The end position is the first ")" after "HashAttributes(".
+				return Sharpen.Runtime.Substring(options, options.IndexOf("HashAttributes(") + "HashAttributes(".Length, options.IndexOf(")", options.IndexOf("HashAttributes(")));
 			}
 			return null;
 		}

@@ -47,7 +47,7 @@ namespace Melvedex.Express.express.model
 			{
 				return null;
 			}
-			return schema.selectParents.Get(this);
+			return schema.selectParents.Get(basetype.named);
 		}
 
 		/// <summary>

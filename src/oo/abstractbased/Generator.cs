@@ -27,6 +27,7 @@ namespace Melvedex.Express.oo.abstractbased
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeAggr:
+                    case NIType.DefTypeEntity:
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeSelect:
@@ -36,7 +37,6 @@ namespace Melvedex.Express.oo.abstractbased
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.ABSTRACT), ni);
                         break;
                 }
-                // Item kinds not listed in the switch still get an entry, mapped to null.
                 module.typesByName[name1] = nt;
                 AddNi2nt(ni, nt);
             }

@@ -26,6 +26,7 @@ namespace Melvedex.Express.oo.classbased
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeAggr:
+                    case NIType.DefTypeEntity:
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeSelect:
@@ -35,8 +36,7 @@ namespace Melvedex.Express.oo.classbased
                         AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
                         break;
                 }
-                // Any item kind not handled above is stored as null under its name, and the map is
-                // overwritten if two items share a name.
+                // The map is overwritten if two items share a name.
                 module.typesByName[name1] = nt;
                 AddNi2nt(ni, nt);
             }

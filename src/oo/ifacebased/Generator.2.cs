@@ -19,6 +19,7 @@ namespace Melvedex.Express.oo.ifacebased{
 						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.CLASS),ni);
 						break;
 					case NIType.DefTypeAggr:
+					case NIType.DefTypeEntity:
 						AddNt2ni(nt=new IfaceOrCls(name1,IfaceOrCls.CLASS),ni);
 						break;
 					case NIType.DefTypeSelect:
@@ -29,7 +30,6 @@ namespace Melvedex.Express.oo.ifacebased{
 						break;
 					
 				}
-				// Item kinds the switch does not cover are still registered, with a null type.
 				module.typesByName[name1]=nt;
 				AddNi2nt(ni,nt);
 			}

@@ -139,7 +139,7 @@ namespace Melvedex.Express.oo.ifacebased {
 
 		/// <summary>
 		/// The first pass creates one empty type per schema item so that forward references resolve
-		/// in the second pass. Kind 1 is given to primitive, enum and aggregate defined types, and
+		/// in the second pass. Kind 1 is given to primitive, enum, aggregate and entity-based defined types, and
 		/// kind 0 to selects and entities.
 		/// </summary>
 		protected internal virtual void TranslateNames() {
@@ -153,6 +153,7 @@ namespace Melvedex.Express.oo.ifacebased {
 					nt = AddNt2ni(new Melvedex.Express.oo.model.IfaceOrCls(name, 1), ni);
 					break;
 				case Melvedex.Express.express.model.NIType.DefTypeAggr:
+				case Melvedex.Express.express.model.NIType.DefTypeEntity:
 					nt = AddNt2ni(new Melvedex.Express.oo.model.IfaceOrCls(name, 1), ni);
 					break;
 				case Melvedex.Express.express.model.NIType.DefTypeSelect:
@@ -235,7 +236,7 @@ namespace Melvedex.Express.oo.ifacebased {
 							if (aggr.type.simple != null) {
 								a += module.typesByName[Edm2OO(aggr.type.simple, aggr.kind.Equals("ARRAY"))].name;
 							}
-							else {
+							else if (aggr.type.named != null) {
 								a += Ni2nt(aggr.type.named).name;
 							}
 							b = aggr.type;

@@ -36,7 +36,7 @@ namespace Melvedex.Express.sourcegen.java
 				string text2 = Sharpen.Runtime.Substring(array[i], array[i].IndexOf('.') + 1);
 				// Produces one selectXByY method per "Entity.attr" entry. An entry without a dot
 				// fails in Substring.
-				stringBuilder.Append("    public " + text + " select" + text + "By" + text2 + "(Object value) { return (" + text + ")selectInstancesByHashAttribute(typeof(" + text + "), \"" + text2 + "\", value); } \n");
+				stringBuilder.Append("    public " + text + " select" + text + "By" + text2 + "(Object value) { return (" + text + ")selectInstancesByHashAttribute(" + text + ".class, \"" + text2 + "\", value); } \n");
 			}
 			stringBuilder.Append("  } \n");
 			this.String2File(new Sharpen.FilePath(folder, this.module.name + ".java"), stringBuilder.ToString());
@@ -167,9 +167,8 @@ namespace Melvedex.Express.sourcegen.java
 						}
 						sb.Append("  " + str + text4 + " void set" + prop.name + "(" + text2 + " val); \n");
 					}
-					// Assumes prop.annot is non-null here, even though the annotation write above
-					// checks for null.
-					if (!prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) && !prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR) && prop.ptype is IfaceOrCls)
+					// A property without an annotation is neither derived nor inverse.
+					if ((prop.annot == null || !prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) && !prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR)) && prop.ptype is IfaceOrCls)
 					{
 						if (prop.aggrs != null || (((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON))))
 						{
