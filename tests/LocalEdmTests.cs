@@ -52,6 +52,27 @@ namespace Melvedex.Express.Tests
 			Assert.Contains("'E',$,.RED.,", File.ReadAllText(step));
 		}
 
+		[Theory]
+		[InlineData("localedm")]
+		[InlineData("remote")]
+		public void SettingAnInverseSlotMovesTheReference(string impl)
+		{
+			SHOP model = ModelTests.NewModel(impl);
+			Shop shop = model.newShop(Name: "S", Open: true);
+			Product a = model.newProduct(Code: "A", Owner: shop);
+			Product b = model.newProduct(Code: "B");
+			shop.Products.setByIndex(0, b);
+			Assert.Null(a.Owner);
+			Assert.Equal(shop, b.Owner);
+		}
+
+		[Fact]
+		public void AFailedConnectionIsNotKept()
+		{
+			for (int i = 0; i < 2; i++)
+				Assert.IsType<FormatException>(Assert.ThrowsAny<Exception>(() => ModelType.getModelFactory("localedm").getModelInstance(typeof(SHOP), new object[] { "localhost:port/user/group/password", "TestRepository", "M" })).GetBaseException());
+		}
+
 		static SHOP ReadInto(string impl, Action<SHOP> import)
 		{
 			SHOP model = ModelTests.NewModel(impl);

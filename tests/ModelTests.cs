@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Linq;
+using System.Text.RegularExpressions;
 using Melvedex.Express.runtime.basetypes;
 using Melvedex.Express.schemas.SHOP;
 using Melvedex.Express.schemas.SHOP.extensions.model;
@@ -108,6 +109,9 @@ namespace Melvedex.Express.Tests
 			Assert.Null(p.Owner);
 			model.delete(p.Alternatives.Single());
 			Assert.Empty(p.Alternatives);
+			p.Pair_new().setByIndex(1, model.newProduct(Code: "Q"));
+			model.delete(p.Pair.getByIndex(1));
+			Assert.Equal(new Product[] { null, null }, new[] { p.Pair.getByIndex(0), p.Pair.getByIndex(1) });
 			Assert.Single(model.selectInstances<Product>());
 			model.deleteAll();
 			Assert.Empty(model.selectInstances<EntityType>());
@@ -126,6 +130,8 @@ namespace Melvedex.Express.Tests
 		{
 			SHOP model = NewModel();
 			Fill(model);
+			string quotes = new string('\'', 200000);
+			model.newProduct(Code: quotes);
 			model.newuser_defined_entity(Name: "NOTE", Attributes: new object[] { "x", 2L });
 			string file = TempFile(".stp");
 			model.ExportSTEP(file, zipped, rawCompressed);
@@ -138,6 +144,7 @@ namespace Melvedex.Express.Tests
 			user_defined_entity ude = back.selectInstances<user_defined_entity>().Single();
 			Assert.Equal("NOTE", ude.Name);
 			Assert.Equal(new object[] { "x", 2L }, ude.Attributes.ToArray());
+			Assert.Equal(quotes, back.selectProductByCode(quotes).Code);
 		}
 
 		[Theory]
@@ -149,11 +156,15 @@ namespace Melvedex.Express.Tests
 			SHOP model = NewModel();
 			Product p = Fill(model);
 			p.Grid = null;
+			model.newShop();
 			string file = TempFile(".xml");
 			model.ExportXML(file, zipped, rawCompressed);
+			if (!zipped)
+				File.WriteAllText(file, Regex.Replace(File.ReadAllText(file), "<ifc:Shop (id=\"i\\d+\") />", "<ifc:Shop $1></ifc:Shop>"));
 			SHOP back = NewModel();
 			back.ImportXML(zipped && !rawCompressed ? Path.ChangeExtension(file, ".zip") : file, zipped, rawCompressed);
 			AssertFilled(back, false);
+			Assert.Equal(2, back.selectInstances<Shop>().Count());
 		}
 
 		[Theory]

@@ -22,7 +22,8 @@ namespace Melvedex.Express.runtime.impl
         if (zipped) {
             holder[0] = fs;
             if (rawCompressed) holder[1] = true;
-            fs = initZip(fs, rawCompressed);
+            try { fs = initZip(fs, rawCompressed); }
+            catch { if (optionalFs == null) fs.Dispose(); throw; }
         }
         return fs;
     }

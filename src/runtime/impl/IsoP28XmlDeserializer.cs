@@ -89,9 +89,9 @@ public class IsoP28XmlDeserializer : CommonImportExport {
 		}
 
 		if (!xml.IsEmptyElement && xml.Read()) {
-			// Text content makes this a simple value, so o is replaced by the parsed value;
-			// otherwise each child element is read as a property of o.
-			if ((valS = readText()) != null)
+			// Text content makes a simple value, so o is replaced by the parsed value; an entity
+			// reads each child element as a property of o.
+			if (!typeof(EntityType).IsAssignableFrom(type) && (valS = readText()) != null)
 				o = hlp_String2Obj(valS, type);
 			else
 				while (readProp(o, ti)) ;

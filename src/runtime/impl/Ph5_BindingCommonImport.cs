@@ -630,11 +630,13 @@ namespace Melvedex.Express.runtime.impl
 		private string cleanUpHTML(string s)
 		{
 			int pos;
+			// The text after the '>' that closes the tag at p; an unclosed tag takes the rest.
+			Func<int, string> after = p => s.IndexOf('>', p) == -1 ? "" : s.Substring(s.IndexOf('>', p) + 1);
 			// Each opening tag is cut through its closing '>'. Searching resumes at the same
 			// position, because the text has just shifted there.
-			for (pos = s.IndexOf("<FONT"); pos != -1; pos = s.IndexOf("<FONT",pos)) s = s.Substring(0, pos) + s.Substring(s.IndexOf('>', pos) + 1);
-			for (pos = s.IndexOf("<IMG"); pos != -1; pos = s.IndexOf("<IMG", pos)) s = s.Substring(0, pos) + s.Substring(s.IndexOf('>', pos) + 1);
-			for (pos = s.IndexOf("<P "); pos != -1; pos = s.IndexOf("<P ", pos)) s = s.Substring(0, pos) + "<P>" + s.Substring(s.IndexOf('>', pos) + 1);
+			for (pos = s.IndexOf("<FONT"); pos != -1; pos = s.IndexOf("<FONT",pos)) s = s.Substring(0, pos) + after(pos);
+			for (pos = s.IndexOf("<IMG"); pos != -1; pos = s.IndexOf("<IMG", pos)) s = s.Substring(0, pos) + after(pos);
+			for (pos = s.IndexOf("<P "); pos != -1; pos = s.IndexOf("<P ", pos)) s = s.Substring(0, pos) + "<P>" + after(pos);
 	  		//remove some stuff		
 			s = s.Replace("</FONT>","").Replace("<EPM-HTML>","").Replace("</EPM-HTML>","").Replace("<I>", "").Replace("</I>", "")
 				.Replace("<B>", "").Replace("</B>", "").Replace("<U>", "").Replace("</U>", "").Replace("</I>", "");

@@ -160,9 +160,9 @@ namespace Melvedex.Express.runtime.impl
                         AggrInfo ain = new AggrInfo();
                         ain.facade = createAggrMeth.ReturnType;
                         ain.newInst = (__create)Delegate.CreateDelegate(typeof(__create), createAggrMeth);
-                        // Climbs from the generic definition until a known aggregate base is
-                        // found.
-                        for (Type parentAggr = ain.facade.GetGenericTypeDefinition(); parentAggr != null; parentAggr = parentAggr.BaseType)
+                        // Climbs the generic definitions of the base types until a known aggregate
+                        // base is found.
+                        for (Type parentAggr = ain.facade.GetGenericTypeDefinition(); parentAggr != null; parentAggr = parentAggr.BaseType != null && parentAggr.BaseType.IsGenericType ? parentAggr.BaseType.GetGenericTypeDefinition() : parentAggr.BaseType)
                         {
                             if (aggrFacades.ContainsKey(parentAggr))
                             {

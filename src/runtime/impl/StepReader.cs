@@ -263,8 +263,7 @@ namespace Melvedex.Express.runtime.impl {
 
 		protected void ReadUntilStr() {
 			sb.Clear();
-			// enc is set by \P but has no effect here, because both branches below add 128 to the
-			// byte.
+			// enc is set by \P: \S\ reads the byte plus 128 in ISO 8859-enc.
 			int enc = 1;
 
 			RB();
@@ -305,7 +304,7 @@ namespace Melvedex.Express.runtime.impl {
 							if (enc == 1) {
 								sb.Append((char) (b + 128));
 							} else {
-								sb.Append((char) (b + 128));
+								sb.Append(Encoding.GetEncoding("iso-8859-" + enc).GetChars(new byte[] { (byte) (b + 128) })[0]);
 							}
 							RB();
 

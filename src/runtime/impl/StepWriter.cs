@@ -202,6 +202,7 @@ namespace Melvedex.Express.runtime.impl
 
 					buf[bufPos++] = (byte) val;
 				}
+				autoWriteBuffer();
 			}
 
 			// Closes any open multi-byte run so the final quote is read literally.

@@ -424,6 +424,7 @@ namespace Melvedex.Express.runtime.impl
                             ThreadPool.QueueUserWorkItem(new _intCopying(this, maxSize).process, new object[] { events[i], exceptions, i });
                         }
                     WaitHandle.WaitAll(events);
+                    foreach (var e in events) e.Close();
                     // Worker exceptions are caught into slots and rethrown here after every worker
                     // has signalled.
                     for (int i=0; i<events.Length; i++) if (exceptions[i]!=null) throw exceptions[i];

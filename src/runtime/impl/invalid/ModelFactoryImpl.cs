@@ -11,8 +11,7 @@ public class ModelFactoryImpl : ModelFactory {
 	protected static ModelFactoryImpl singleton = new ModelFactoryImpl();
 	protected static SchemaInfoHolder<SchemaInfo> schemasByFacade = new SchemaInfoHolder<SchemaInfo>();
 	/// <summary>
-	/// This dictionary is static and not locked, so concurrent first requests for the same type can
-	/// make Add throw.
+	/// This dictionary is static; _getModelInstance locks it.
 	/// </summary>
 	protected static Dictionary<Type, ModelType> modelsByType = new Dictionary<Type, ModelType>();
 
@@ -33,10 +32,12 @@ public class ModelFactoryImpl : ModelFactory {
 
 	protected static ModelType _getModelInstance(Type type, object[] _params) {
 		ModelType model = null;
-		if (modelsByType.TryGetValue(type, out model))
-			return model;
-		SchemaInfo si = schemasByFacade.initOrGetSchemaType(type, "invalid");
-		modelsByType.Add(type, model = (ModelType)si.impl.GetConstructor(new Type[0]).Invoke(new object[0]));
+		lock (modelsByType) {
+			if (modelsByType.TryGetValue(type, out model))
+				return model;
+			SchemaInfo si = schemasByFacade.initOrGetSchemaType(type, "invalid");
+			modelsByType.Add(type, model = (ModelType)si.impl.GetConstructor(new Type[0]).Invoke(new object[0]));
+		}
 		return model;
 	}
 

@@ -489,11 +489,12 @@ namespace Melvedex.Express.runtime.impl.localedm {
 		protected static System.Type _SdaiAccessMode;
 
 		/// <summary>
-		/// The library types are resolved only once per process, while _edmN is still null. This is
-		/// unsynchronized, so concurrent first calls may load them more than once. Every call
-		/// returns a new instance with freshly bound delegates.
+		/// The library types are resolved only once per process, while _edmN is still null, under a
+		/// lock so that no call sees _edmN before the other types. Every call returns a new instance
+		/// with freshly bound delegates.
 		/// </summary>
 		public static EdmImpl getEdmImpl() {
+			lock (typeof(EdmImpl))
 			if (_edmN == null) {
 				Assembly edmiNET = null;
 				try {

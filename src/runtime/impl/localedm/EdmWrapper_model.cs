@@ -477,12 +477,26 @@ namespace Melvedex.Express.runtime.impl.localedm {
 		public void WriteXMLFile(string repositoryName, string modelName, string headerRepositoryName, string headerModelName, string xmlConfigurationName, string xmlFileName,
 			string diagnosticFileName, ulong options, ref long nbWarnings, ref long nbErrors, long ID = 0)
         {
-			local.WriteXMLFile( repositoryName, modelName, headerRepositoryName, headerModelName, xmlConfigurationName, xmlFileName, diagnosticFileName, options, ref nbWarnings, ref nbErrors,ID);
+			int i = ID2Idx(ID);
+			if (i == 0)
+			{
+				local.WriteXMLFile( repositoryName, modelName, headerRepositoryName, headerModelName, xmlConfigurationName, xmlFileName, diagnosticFileName, options, ref nbWarnings, ref nbErrors,ID);
+				return;
+			}
+
+			_conn[i].RemoteWriteXmlFile(repositoryName, modelName, null, 15, xmlFileName, (long)options);
 		}
 		public void ReadXMLFile(string xmlFileName, string diagnosticFileName, string repositoryName, string modelName, string headerRepositoryName,
 			string headerModelName, string schemaName, ulong options, ref long nbWarnings, ref long nbErrors, long ID = 0)
         {
-			local.ReadXMLFile(xmlFileName, diagnosticFileName, repositoryName, modelName, headerRepositoryName, headerModelName, schemaName, options, ref nbWarnings, ref nbErrors, ID);
+			int i = ID2Idx(ID);
+			if (i == 0)
+			{
+				local.ReadXMLFile(xmlFileName, diagnosticFileName, repositoryName, modelName, headerRepositoryName, headerModelName, schemaName, options, ref nbWarnings, ref nbErrors, ID);
+				return;
+			}
+
+			_conn[i].RemoteReadXmlFile(repositoryName, modelName, schemaName, xmlFileName, (long)options);
 		}
 
 		public void DeleteModelContents(long modelId)

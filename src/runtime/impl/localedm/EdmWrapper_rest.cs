@@ -38,11 +38,11 @@ namespace Melvedex.Express.runtime.impl.localedm
 
             for (int i = 1; i < _objsids.Length; i++) {
                 if (_objsids[i] == null) {
-                    _url2idx.Add(url, i);
-                    _objsids[i] = new Dictionary<object, System.Tuple<IDictionary<object, long>, IDictionary<long, object>>>();
                     string[] URL = url.Split('/');
                     string[] servernameAndPort = URL[0].Split(':');
                     _conn[i] = EdmConnectAPI.getEdmConnectAPIImpl(servernameAndPort[0], int.Parse(servernameAndPort[1]), URL[1], URL[2], URL[3]);
+                    _url2idx.Add(url, i);
+                    _objsids[i] = new Dictionary<object, System.Tuple<IDictionary<object, long>, IDictionary<long, object>>>();
                     return MarkIDByIdx(0, i);
                 }
             }

@@ -989,7 +989,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 					attrI.setValue(oldObj, null);
 			}
 		}
-		else if (val != null)
+		if (val != null)
 		{
 			bool RefStored = false;
 			val = checkOrCloneObject(out RefStored, si, val, eltype, __aggr, (Object)null);

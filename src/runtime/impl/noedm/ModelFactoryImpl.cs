@@ -264,12 +264,14 @@ namespace Melvedex.Express.runtime.impl.noedm
                     ListData l = (ListData)((NoEDMObject)__aggrOrInst).__getData();
 
                     // Matching elements are removed in place, and i steps back so the element that
-                    // shifts into position i is still checked. Nested aggregates are searched
-                    // recursively.
+                    // shifts into position i is still checked; an array keeps the slot, set to
+                    // null. Nested aggregates are searched recursively.
                     for (int i = 0; i < l.Count; i++)
                     {
                         if (!(l[i] is EntityType))
                             eraseAllEqual(l[i], __inst);
+                        else if (l[i] == __inst && ((Aggregate)__aggrOrInst).getAggregateKind() == AggregateKind.Array)
+                            l[i] = null;
                         else if (l[i] == __inst)
                         {
                             l.RemoveAt(i);
