@@ -53,6 +53,7 @@ namespace Melvedex.Express.Tests
 		}
 
 		[Theory]
+		[InlineData("noedm")]
 		[InlineData("localedm")]
 		[InlineData("remote")]
 		public void SettingAnInverseSlotMovesTheReference(string impl)

@@ -1292,7 +1292,7 @@ namespace Melvedex.Express.runtime.impl.noedm
                         aiat.setValue(orig, null);
                 }
             }
-            else if ((null != val))
+            if ((null != val))
             {
                 bool RefStored = false;
                 val = checkOrCloneObject(out RefStored, si, val, eltype, __aggr, null);
