@@ -631,7 +631,7 @@ namespace Melvedex.Express.runtime.impl
 		{
 			int pos;
 			// The text after the '>' that closes the tag at p; an unclosed tag takes the rest.
-			Func<int, string> after = p => s.IndexOf('>', p) == -1 ? "" : s.Substring(s.IndexOf('>', p) + 1);
+			Func<int, string> after = p => { int close = s.IndexOf('>', p); return close == -1 ? "" : s.Substring(close + 1); };
 			// Each opening tag is cut through its closing '>'. Searching resumes at the same
 			// position, because the text has just shifted there.
 			for (pos = s.IndexOf("<FONT"); pos != -1; pos = s.IndexOf("<FONT",pos)) s = s.Substring(0, pos) + after(pos);
