@@ -58,7 +58,7 @@ namespace Melvedex.Express.sourcegen
 					{
 						p = p.extend[0];
 					}
-					IfaceOrCls basedPType = p.contstructors[1][0];
+					IfaceOrCls basedPType = p.constructors[1][0];
 					string datatype = basedPType.name;
 					if (prop.aggrs == null)
 					{
@@ -93,7 +93,7 @@ namespace Melvedex.Express.sourcegen
 			}
 			if (nt.annot != null && nt.annot.@params.ContainsKey(Annot.BASEDON) && !"EDMDefinedTypeEnum.SELECT".Equals(nt.annot.@params.Get(Annot.BASEDON)) && "EDMDefinedTypeEnum.AGGREGATE".Equals(nt.annot.@params.Get(Annot.BASEDON)))
 			{
-				IfaceOrCls basedPType = nt.contstructors[1][0];
+				IfaceOrCls basedPType = nt.constructors[1][0];
 				Aggrs.Add(FixGenTypeName(basedPType.name, removeGenericPrimitives));
 			}
 		}

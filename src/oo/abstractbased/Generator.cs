@@ -19,25 +19,25 @@ namespace Melvedex.Express.oo.abstractbased
                 NamedType nt = null;
                 // The type takes the item's own name, not the dictionary key; the interface-based
                 // generator uses the key instead.
-                string name1 = ni.name;
+                string itemName = ni.name;
                 switch (ni.GetNIType())
                 {
                     case NIType.DefTypePrimitive:
                     case NIType.DefTypeEnum:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeAggr:
                     case NIType.DefTypeEntity:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeSelect:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.IFACE), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.IFACE), ni);
                         break;
                     case NIType.Entity:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.ABSTRACT), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.ABSTRACT), ni);
                         break;
                 }
-                module.typesByName[name1] = nt;
+                module.typesByName[itemName] = nt;
                 AddNi2nt(ni, nt);
             }
         }

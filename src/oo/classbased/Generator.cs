@@ -18,26 +18,26 @@ namespace Melvedex.Express.oo.classbased
             {
                 NamedItem ni = schema.namedItems[name];
                 NamedType nt = null;
-                string name1 = ni.name;
+                string itemName = ni.name;
                 switch (ni.GetNIType())
                 {
                     case NIType.DefTypePrimitive:
                     case NIType.DefTypeEnum:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeAggr:
                     case NIType.DefTypeEntity:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.CLASS), ni);
                         break;
                     case NIType.DefTypeSelect:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.IFACE), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.IFACE), ni);
                         break;
                     case NIType.Entity:
-                        AddNt2ni(nt = new IfaceOrCls(name1, IfaceOrCls.CLASS), ni);
+                        AddNt2ni(nt = new IfaceOrCls(itemName, IfaceOrCls.CLASS), ni);
                         break;
                 }
                 // The map is overwritten if two items share a name.
-                module.typesByName[name1] = nt;
+                module.typesByName[itemName] = nt;
                 AddNi2nt(ni, nt);
             }
         }

@@ -9,9 +9,9 @@ namespace Melvedex.Express.oo.model{
 			kind=CLASS;
 		}
 		
-		public ClsPredef(string name,IfaceOrCls[][] contstructors):base(name){
+		public ClsPredef(string name,IfaceOrCls[][] constructors):base(name){
 			kind=CLASS;
-			this.contstructors=contstructors;
+			this.constructors=constructors;
 		}
 	}
 }

@@ -19,7 +19,7 @@ namespace Melvedex.Express.oo.model{
 		/// <summary>
 		/// Each inner array lists the parameter types of one constructor.
 		/// </summary>
-		public IfaceOrCls[][] contstructors;
+		public IfaceOrCls[][] constructors;
 		
 		public IfaceOrCls(string name):base(name){
 		}

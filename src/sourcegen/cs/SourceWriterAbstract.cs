@@ -52,12 +52,12 @@ namespace Melvedex.Express.sourcegen.cs
         {
             StringBuilder sb = new StringBuilder();
             SourceWriterHelper.AddCommonImports(sb);
-            string hasAttrs = GetHashAttributes();
+            string hashAttrs = GetHashAttributes();
             sb.Append("namespace Melvedex.Express.schemas." + module.name + " { \n\n");
             sb.Append("  [EDMSchema(\"" + module.name + "\")]\n");
             sb.Append("  public abstract class " + module.name + " : ModelType { \n\n");
-            foreach (string typeAttr in (hasAttrs == null) ? new string[0]
-                    : Sharpen.Extensions.Split(hasAttrs, ","))
+            foreach (string typeAttr in (hashAttrs == null) ? new string[0]
+                    : Sharpen.Extensions.Split(hashAttrs, ","))
             {
                 // Every entry in the hash-attribute list must have the form "Type.Attribute" and
                 // name a type in typesByName. If the attribute is not found, prop stays null when
@@ -161,19 +161,19 @@ namespace Melvedex.Express.sourcegen.cs
             int constrIdx;
             int x2;
             int x3;
-            if (nt.contstructors != null)
+            if (nt.constructors != null)
             {
-                for (constrIdx = 0; constrIdx < nt.contstructors.Length; constrIdx++)
+                for (constrIdx = 0; constrIdx < nt.constructors.Length; constrIdx++)
                 {
                     sb.Append("  public " + nt.name + "(");
-                    for (x2 = 0; x2 < nt.contstructors[constrIdx].Length; x2++)
+                    for (x2 = 0; x2 < nt.constructors[constrIdx].Length; x2++)
                     {
                         // Parameters are named v, v1, v2 and so on, and the base call below has to
                         // use the same names in the same order.
-                        sb.Append((x2 == 0 ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.contstructors[constrIdx][x2].name, false) + " v" + (x2 == 0 ? string.Empty : string.Empty + x2));
+                        sb.Append((x2 == 0 ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.constructors[constrIdx][x2].name, false) + " v" + (x2 == 0 ? string.Empty : string.Empty + x2));
                     }
                     sb.Append(") : base(");
-                    for (x3 = 0; x3 < nt.contstructors[constrIdx].Length; x3++)
+                    for (x3 = 0; x3 < nt.constructors[constrIdx].Length; x3++)
                     {
                         sb.Append((x3 == 0 ? string.Empty : ", ") + "v" + (x3 == 0 ? string.Empty : string.Empty + x3));
                     }
@@ -371,17 +371,17 @@ namespace Melvedex.Express.sourcegen.cs
                     extensionModel.Append("  public static " + nt.name + " new" + nt.name + "(this " + type + " obj) { return (" + nt.name + ")obj.create(typeof(" + nt.name + ")); } \n");
                     IDictionary<string, bool> dedupAttrs = new Dictionary<string, bool>();
                     IDictionary<string, Prop> dedupAttr2Prop = new Dictionary<string, Prop>();
-                    AList<IfaceOrCls> namedTypeHiearachy = new AList<IfaceOrCls>();
+                    AList<IfaceOrCls> namedTypeHierarchy = new AList<IfaceOrCls>();
                     // The chain is followed only through the first base type, so the list runs
                     // from nt up to its root. Later loops walk it backwards so that inherited
                     // attributes come before the type's own.
                     for (IfaceOrCls ht = nt; ht != null; ht = ((ht.extend == null || ht.extend.Length == 0) ? null : ht.extend[0]))
                     {
-                        namedTypeHiearachy.Add(ht);
+                        namedTypeHierarchy.Add(ht);
                     }
-                    for (int htIdx = namedTypeHiearachy.Count - 1; htIdx >= 0; htIdx--)
+                    for (int htIdx = namedTypeHierarchy.Count - 1; htIdx >= 0; htIdx--)
                     {
-                        IfaceOrCls htx = ((IfaceOrCls)namedTypeHiearachy[htIdx]);
+                        IfaceOrCls htx = ((IfaceOrCls)namedTypeHierarchy[htIdx]);
                         for (int propIdx = 0; htx.props != null && propIdx < htx.props.Length; propIdx++)
                         {
                             Prop prop = htx.props[propIdx];
@@ -401,9 +401,9 @@ namespace Melvedex.Express.sourcegen.cs
                     }
                     StringBuilder sbArgs = new StringBuilder();
                     StringBuilder sbArgsDummy = new StringBuilder();
-                    for (int htIdx = namedTypeHiearachy.Count - 1; htIdx >= 0; htIdx--)
+                    for (int htIdx = namedTypeHierarchy.Count - 1; htIdx >= 0; htIdx--)
                     {
-                        IfaceOrCls htx = ((IfaceOrCls)namedTypeHiearachy[htIdx]);
+                        IfaceOrCls htx = ((IfaceOrCls)namedTypeHierarchy[htIdx]);
                         for (int propIdx = 0; htx.props != null && propIdx < htx.props.Length; propIdx++)
                         {
                             Prop prop = htx.props[propIdx];
@@ -439,7 +439,7 @@ namespace Melvedex.Express.sourcegen.cs
             if (nt.annot != null && nt.annot.@params.ContainsKey(Annot.BASEDON) && !("EDMDefinedTypeEnum.SELECT").Equals(Sharpen.Extensions.Get<string, string>(nt.annot.@params, Annot.BASEDON)))
             {
                 // Cast methods
-                IfaceOrCls propIface = nt.contstructors[1][0];
+                IfaceOrCls propIface = nt.constructors[1][0];
                 sb.Append("  static public implicit operator " + nt.name + "(" + propIface.name + " value) { return new " + nt.name + "(value); } \n");
                 if (("EDMDefinedTypeEnum.AGGREGATE").Equals(Sharpen.Extensions.Get<string, string>(nt.annot.@params, Annot.BASEDON)))
                 {
@@ -458,7 +458,7 @@ namespace Melvedex.Express.sourcegen.cs
                         sb.Append("  static public implicit operator " + nt.name + "(" + entityType + " value) { return (" + propIface.name + ")(new " + entityType + "[]{value}); } \n");
                     }
                 }
-                IfaceOrCls entityType2 = nt.contstructors[1][0];
+                IfaceOrCls entityType2 = nt.constructors[1][0];
                 StringBuilder sbx = extensionIdxAccess;
                 sbx.Append("  static public " + nt.name + " create" + nt.name + "(object o) { \n");
                 sbx.Append("    return new " + nt.name + "((" + entityType2.name + ")o); \n");

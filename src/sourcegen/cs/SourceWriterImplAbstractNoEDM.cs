@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Text;
 using Melvedex.Express.oo.model;
 namespace Melvedex.Express.sourcegen.cs
@@ -13,7 +14,7 @@ namespace Melvedex.Express.sourcegen.cs
 		/// Maps an entity name to the attribute names that get hashed lookup, built once from
 		/// GetHashAttributes on first use.
 		/// </summary>
-		protected internal System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>> hashedAttributes;
+		protected internal Dictionary<string, HashSet<string>> hashedAttributes;
 		/// <summary>
 		/// Replacement body for setters and _new methods; null means writes are allowed. It is
 		/// reset for every property before CheckNoWrite is used.
@@ -21,36 +22,36 @@ namespace Melvedex.Express.sourcegen.cs
 		private string NoWrite;
 		public SourceWriterImplAbstractNoEDM(Module module) : base(module)
 		{
-			this.implStr = "noedm";
-			this.aggrInitCode = "(object data) : base(data)";
-			this.aggrCreateCode = "(id)";
+			implStr = "noedm";
+			aggrInitCode = "(object data) : base(data)";
+			aggrCreateCode = "(id)";
 		}
 		internal override void WriteModule(string folder)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			SourceWriterImplAbstract.AddCommonImports(stringBuilder, this.module.name, this.implStr);
-			stringBuilder.Append("namespace Melvedex.Express.schemas." + this.module.name + ".impl." + this.implStr + " { \n\n");
-			stringBuilder.Append("public class " + this.module.name + "_Impl : Melvedex.Express.schemas." + this.module.name + "." + this.module.name + ", NoEDMModel { \n\n");
-			stringBuilder.Append("  protected object __data;\n");
-			stringBuilder.Append("  public object __getData() { return __data; }\n");
-			stringBuilder.Append("  public Type __getSchemaType() { return typeof(Melvedex.Express.schemas." + this.module.name + "." + this.module.name + "); }\n");
-			stringBuilder.Append("  static public object __createInvalid(System.Type type) { if (mfInvalid == null) throw new System.Exception(\"Dummy implemenation not loaded. Type = \" + type); return mfInvalid.getModelInstance(typeof(Melvedex.Express.schemas." + this.module.name + "." + this.module.name + "), null).create(type); }\n");
-			stringBuilder.Append("  public " + this.module.name + "_Impl(object data) { __data = data; }\n");
-			stringBuilder.Append("  override public object create(System.Type type, object[] attributeValues = null) { if (typeof(EntityType).IsAssignableFrom(type)) return ModelFactoryImpl.create(__getSchemaType(), this, null, type, attributeValues); else return base.create(type); }\n");
-			stringBuilder.Append("  override public void delete(EntityType inst) { ModelFactoryImpl.delete(((NoEDMObject)inst)); }\n");
-			stringBuilder.Append("  override public void deleteAll() { ModelFactoryImpl.deleteAll(__getSchemaType(), this); }\n");
-			stringBuilder.Append("  override public IEnumerable<T> selectInstances<T>(bool subTypes = true) { return ModelFactoryImpl.selectInstances<T>(__getSchemaType(), this, subTypes); }\n");
-			stringBuilder.Append("  protected override Melvedex.Express.runtime.impl.CommonImportExport.CreateElementDelegate getCreateElementDelegate() { return ModelFactoryImpl._create; }\n");
-			stringBuilder.Append("  public override void setOption(System.String name, object value) { ModelFactoryImpl.setOption(this, name, value); }\n");
-			stringBuilder.Append("  public override object getOption(System.String name) { return ModelFactoryImpl.getOption(this, name); }\n");
-			stringBuilder.Append("  protected override object selectInstancesByHashAttribute(System.Type type, string attrName, object value) { return ModelFactoryImpl.selectInstancesByHashAttribute(__getSchemaType(), this, type, attrName, value); }\n");
-			stringBuilder.Append("  protected override ModelType.ITransaction getTransactionImpl() { return ModelFactoryImpl._ITransactionImpl; }\n");
-			stringBuilder.Append("  protected override bool allowsConcurrency() { return true; }\n");
-			stringBuilder.Append("  public override EntityType findInstanceByKey(object key) { return (EntityType)key; }\n");
-			this.WriteAggregatesCreateMethods(stringBuilder, this.aggrInitCode, false);
-			stringBuilder.Append("} \n");
-			stringBuilder.Append("} \n");
-			this.String2File(new Sharpen.FilePath(folder, this.module.name + "_Impl.cs"), stringBuilder.ToString());
+			StringBuilder sb = new StringBuilder();
+			SourceWriterImplAbstract.AddCommonImports(sb, module.name, implStr);
+			sb.Append("namespace Melvedex.Express.schemas." + module.name + ".impl." + implStr + " { \n\n");
+			sb.Append("public class " + module.name + "_Impl : Melvedex.Express.schemas." + module.name + "." + module.name + ", NoEDMModel { \n\n");
+			sb.Append("  protected object __data;\n");
+			sb.Append("  public object __getData() { return __data; }\n");
+			sb.Append("  public Type __getSchemaType() { return typeof(Melvedex.Express.schemas." + module.name + "." + module.name + "); }\n");
+			sb.Append("  static public object __createInvalid(System.Type type) { if (mfInvalid == null) throw new System.Exception(\"Dummy implemenation not loaded. Type = \" + type); return mfInvalid.getModelInstance(typeof(Melvedex.Express.schemas." + module.name + "." + module.name + "), null).create(type); }\n");
+			sb.Append("  public " + module.name + "_Impl(object data) { __data = data; }\n");
+			sb.Append("  override public object create(System.Type type, object[] attributeValues = null) { if (typeof(EntityType).IsAssignableFrom(type)) return ModelFactoryImpl.create(__getSchemaType(), this, null, type, attributeValues); else return base.create(type); }\n");
+			sb.Append("  override public void delete(EntityType inst) { ModelFactoryImpl.delete(((NoEDMObject)inst)); }\n");
+			sb.Append("  override public void deleteAll() { ModelFactoryImpl.deleteAll(__getSchemaType(), this); }\n");
+			sb.Append("  override public IEnumerable<T> selectInstances<T>(bool subTypes = true) { return ModelFactoryImpl.selectInstances<T>(__getSchemaType(), this, subTypes); }\n");
+			sb.Append("  protected override Melvedex.Express.runtime.impl.CommonImportExport.CreateElementDelegate getCreateElementDelegate() { return ModelFactoryImpl._create; }\n");
+			sb.Append("  public override void setOption(System.String name, object value) { ModelFactoryImpl.setOption(this, name, value); }\n");
+			sb.Append("  public override object getOption(System.String name) { return ModelFactoryImpl.getOption(this, name); }\n");
+			sb.Append("  protected override object selectInstancesByHashAttribute(System.Type type, string attrName, object value) { return ModelFactoryImpl.selectInstancesByHashAttribute(__getSchemaType(), this, type, attrName, value); }\n");
+			sb.Append("  protected override ModelType.ITransaction getTransactionImpl() { return ModelFactoryImpl._ITransactionImpl; }\n");
+			sb.Append("  protected override bool allowsConcurrency() { return true; }\n");
+			sb.Append("  public override EntityType findInstanceByKey(object key) { return (EntityType)key; }\n");
+			WriteAggregatesCreateMethods(sb, aggrInitCode, false);
+			sb.Append("} \n");
+			sb.Append("} \n");
+			String2File(new Sharpen.FilePath(folder, module.name + "_Impl.cs"), sb.ToString());
 		}
 		/// <summary>
 		/// Keeps everything up to and including the first '{' and from the first '}' on, swapping
@@ -58,13 +59,13 @@ namespace Melvedex.Express.sourcegen.cs
 		/// </summary>
 		private string CheckNoWrite(string code)
 		{
-			if (this.NoWrite != null)
+			if (NoWrite != null)
 			{
 				if (code.IndexOf('{') != -1)
 				{
-					return Sharpen.Runtime.Substring(code, 0, code.IndexOf('{') + 1) + this.NoWrite + Sharpen.Runtime.Substring(code, code.IndexOf('}'));
+					return Sharpen.Runtime.Substring(code, 0, code.IndexOf('{') + 1) + NoWrite + Sharpen.Runtime.Substring(code, code.IndexOf('}'));
 				}
-				return this.NoWrite;
+				return NoWrite;
 			}
 			else
 			{
@@ -75,33 +76,33 @@ namespace Melvedex.Express.sourcegen.cs
 		{
 			// Entries look like "Entity.attr". An entry without a dot makes IndexOf return -1, so
 			// Substring(0, -1) fails.
-			if (this.hashedAttributes == null)
+			if (hashedAttributes == null)
 			{
-				this.hashedAttributes = new System.Collections.Generic.Dictionary<string, System.Collections.Generic.HashSet<string>>();
-				string hashAttributes = this.GetHashAttributes();
-				string[] array = (hashAttributes == null) ? new string[0] : Sharpen.Extensions.Split(hashAttributes, ",");
-				for (int i = 0; i < array.Length; i++)
+				hashedAttributes = new Dictionary<string, HashSet<string>>();
+				string hashAttributes = GetHashAttributes();
+				string[] typeAttrs = (hashAttributes == null) ? new string[0] : Sharpen.Extensions.Split(hashAttributes, ",");
+				for (int i = 0; i < typeAttrs.Length; i++)
 				{
-					string key = Sharpen.Runtime.Substring(array[i], 0, array[i].IndexOf('.'));
-					string item = Sharpen.Runtime.Substring(array[i], array[i].IndexOf('.') + 1);
-					System.Collections.Generic.HashSet<string> hashSet = Sharpen.Extensions.Get(this.hashedAttributes, key);
-					if (hashSet == null)
+					string typeName = Sharpen.Runtime.Substring(typeAttrs[i], 0, typeAttrs[i].IndexOf('.'));
+					string attrName = Sharpen.Runtime.Substring(typeAttrs[i], typeAttrs[i].IndexOf('.') + 1);
+					HashSet<string> hashedNames = Sharpen.Extensions.Get(hashedAttributes, typeName);
+					if (hashedNames == null)
 					{
-						Sharpen.Extensions.Put(this.hashedAttributes, key, hashSet = new System.Collections.Generic.HashSet<string>());
+						Sharpen.Extensions.Put(hashedAttributes, typeName, hashedNames = new HashSet<string>());
 					}
-					hashSet.Add(item);
+					hashedNames.Add(attrName);
 				}
 			}
 			// Kind 3 types get "override" on members that the generated base already declares.
-			string text = (nt.kind == 3) ? "override " : string.Empty;
-			bool flag = this.options.Contains(",New,");
+			string @override = (nt.kind == 3) ? "override " : string.Empty;
+			bool implementCreateAttrs = options.Contains(",New,");
 			sb.Append("public class " + nt.name + "_Impl " + ((nt.kind == 3) ? " : " : " : ") + SourceWriter.FixGenTypeName(nt.name, false) + ", NoEDMObject/*, NoEDMObjectTEMP*/ { \n");
 			sb.Append("  protected object __data;\n");
 			sb.Append("  public object __getData() { return __data; }\n");
-			sb.Append("  public Type __getSchemaType() { return typeof(Melvedex.Express.schemas." + this.module.name + "." + this.module.name + "); }\n");
+			sb.Append("  public Type __getSchemaType() { return typeof(Melvedex.Express.schemas." + module.name + "." + module.name + "); }\n");
 			sb.Append("  static protected Type __facadeType = typeof(" + nt.name + "); \n");
-			sb.Append("  public " + text + " object getEntityKey() { return this; }\n\n");
-			sb.Append("  public " + text + " Type getFacadeType() { return __facadeType; }\n\n");
+			sb.Append("  public " + @override + " object getEntityKey() { return this; }\n\n");
+			sb.Append("  public " + @override + " Type getFacadeType() { return __facadeType; }\n\n");
 			// Slot 0 holds the model, so attribute slots start at 1; that is why the array has one
 			// more element than __attributeNames.
 			sb.Append("  public " + nt.name + "_Impl(object model) { object[] o = new object[__attributeNames.Length + 1]; o[0] = model; __data = o; }\n\n");
@@ -112,58 +113,57 @@ namespace Melvedex.Express.sourcegen.cs
 				sb.Append(" // public override int GetHashCode() { return __data.GetHashCode(); }\n\n");
 			}
 			// Next free attribute slot, starting at 1 because slot 0 is the model.
-			int num = 1;
-			System.Collections.Generic.HashSet<string> hashSet2 = new System.Collections.Generic.HashSet<string>();
+			int slot = 1;
+			HashSet<string> hashedProps = new HashSet<string>();
 			// Attribute name to slot index. Derived attributes get no slot.
-			System.Collections.Generic.Dictionary<string, int> dictionary = new System.Collections.Generic.Dictionary<string, int>();
+			Dictionary<string, int> attrSlots = new Dictionary<string, int>();
 			// Attribute name to whether its final redeclaration is derived. A later derived
 			// redeclaration overrides an earlier stored one.
-			System.Collections.Generic.Dictionary<string, bool> dictionary2 = new System.Collections.Generic.Dictionary<string, bool>();
-			System.Collections.Generic.Dictionary<string, Prop> dictionary3 = new System.Collections.Generic.Dictionary<string, Prop>();
-			Sharpen.AList<IfaceOrCls> arrayList = new Sharpen.AList<IfaceOrCls>();
+			Dictionary<string, bool> typeDeclares = new Dictionary<string, bool>();
+			Dictionary<string, Prop> typeOverrides = new Dictionary<string, Prop>();
+			Sharpen.AList<IfaceOrCls> typehierarchy = new Sharpen.AList<IfaceOrCls>();
 			// Follows only the first supertype, so slots come from single inheritance along
 			// extend[0].
-			for (IfaceOrCls ifaceOrCls = nt; ifaceOrCls != null; ifaceOrCls = ((ifaceOrCls.extend == null || ifaceOrCls.extend.Length == 0) ? null : ifaceOrCls.extend[0]))
+			for (IfaceOrCls curType = nt; curType != null; curType = ((curType.extend == null || curType.extend.Length == 0) ? null : curType.extend[0]))
 			{
-				arrayList.Add(ifaceOrCls);
+				typehierarchy.Add(curType);
 			}
 			// Walks from the root supertype down, so inherited attributes keep the same low slots
 			// in every subtype. For example, a root with A,B and a child adding C gives A=1, B=2,
 			// C=3.
-			for (int j = arrayList.Count - 1; j >= 0; j--)
+			for (int j = typehierarchy.Count - 1; j >= 0; j--)
 			{
-				IfaceOrCls ifaceOrCls;
-				ifaceOrCls = arrayList[j];
-				for (int k = 0; ifaceOrCls.props != null && k < ifaceOrCls.props.Length; k++)
+				IfaceOrCls c = typehierarchy[j];
+				for (int k = 0; c.props != null && k < c.props.Length; k++)
 				{
-					Prop prop = ifaceOrCls.props[k];
-					if (Sharpen.Extensions.Get(this.hashedAttributes, ifaceOrCls.annot.name) != null && Sharpen.Extensions.Get(this.hashedAttributes, ifaceOrCls.annot.name).Contains(prop.annot.name))
+					Prop prop = c.props[k];
+					if (Sharpen.Extensions.Get(hashedAttributes, c.annot.name) != null && Sharpen.Extensions.Get(hashedAttributes, c.annot.name).Contains(prop.annot.name))
 					{
-						hashSet2.Add(prop.annot.name);
+						hashedProps.Add(prop.annot.name);
 					}
 					// A redeclaration reuses the inherited slot. It gets a new slot only if the
 					// attribute is still stored and has none yet.
-					if (dictionary2.ContainsKey(prop.annot.name) || prop.annot.@params.ContainsKey(Annot.ISREDECLARATIONOF))
+					if (typeDeclares.ContainsKey(prop.annot.name) || prop.annot.@params.ContainsKey(Annot.ISREDECLARATIONOF))
 					{
-						Sharpen.Extensions.Put(dictionary3, prop.annot.name, prop);
-						if (!dictionary2.ContainsKey(prop.annot.name) || prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY))
+						Sharpen.Extensions.Put(typeOverrides, prop.annot.name, prop);
+						if (!typeDeclares.ContainsKey(prop.annot.name) || prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY))
 						{
-							Sharpen.Extensions.Put(dictionary2, prop.annot.name, prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY));
+							Sharpen.Extensions.Put(typeDeclares, prop.annot.name, prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY));
 						}
-						if (!Sharpen.Extensions.Get(dictionary2, prop.annot.name) && !dictionary.ContainsKey(prop.annot.name))
+						if (!Sharpen.Extensions.Get(typeDeclares, prop.annot.name) && !attrSlots.ContainsKey(prop.annot.name))
 						{
-							Sharpen.Extensions.Put(dictionary, prop.annot.name, num);
-							num++;
+							Sharpen.Extensions.Put(attrSlots, prop.annot.name, slot);
+							slot++;
 						}
 					}
 					else
 					{
 						if (!prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY))
 						{
-							if (!dictionary.ContainsKey(prop.annot.name))
+							if (!attrSlots.ContainsKey(prop.annot.name))
 							{
-								Sharpen.Extensions.Put(dictionary, prop.annot.name, num);
-								num++;
+								Sharpen.Extensions.Put(attrSlots, prop.annot.name, slot);
+								slot++;
 							}
 							else
 							{
@@ -175,127 +175,62 @@ namespace Melvedex.Express.sourcegen.cs
 					}
 				}
 			}
-			for (int j = arrayList.Count - 1; j >= 0; j--)
+			for (int j = typehierarchy.Count - 1; j >= 0; j--)
 			{
-				IfaceOrCls ifaceOrCls;
-				ifaceOrCls = arrayList[j];
-				for (int l = 0; ifaceOrCls.props != null && l < ifaceOrCls.props.Length; l++)
+				IfaceOrCls c = typehierarchy[j];
+				for (int l = 0; c.props != null && l < c.props.Length; l++)
 				{
-					Prop prop = ifaceOrCls.props[l];
-					string text2 = SourceWriter.MakePropertyTypeName(prop, this.options, this.Aggrs, true, false);
+					Prop prop = c.props[l];
+					string propType = SourceWriter.MakePropertyTypeName(prop, options, Aggrs, true, false);
 					// This Get assumes a slot exists. Derived attributes have none, but their
 					// getter and setter do not use the slot.
-					int iPos = Sharpen.Extensions.Get(dictionary, prop.annot.name);
-					string text3 = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
-					string text4 = (prop.access == PropAccessEnum.PublicGet) ? "protected " : string.Empty;
-					StringBuilder stringBuilder = new StringBuilder(" return (" + text2 + ")ModelFactoryImpl.getAttrValue(__getSchemaType(), this, " + iPos + ", typeof(" + text2 + ")); ");
-					if (prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) || (dictionary2.ContainsKey(prop.annot.name) && Sharpen.Extensions.Get(dictionary2, prop.annot.name)))
+					int iPos = Sharpen.Extensions.Get(attrSlots, prop.annot.name);
+					string accessMode = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
+					string getMode = (prop.access == PropAccessEnum.PublicGet) ? "protected " : string.Empty;
+					StringBuilder getValue = new StringBuilder(" return (" + propType + ")ModelFactoryImpl.getAttrValue(__getSchemaType(), this, " + iPos + ", typeof(" + propType + ")); ");
+					if (prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) || (typeDeclares.ContainsKey(prop.annot.name) && Sharpen.Extensions.Get(typeDeclares, prop.annot.name)))
 					{
-						stringBuilder = new StringBuilder(" return (" + text2 + ")ModelFactoryImpl.getAttrValueDerived(__getSchemaType(), this, \"" + prop.annot.name + "\", typeof(" + text2 + ")); ");
+						getValue = new StringBuilder(" return (" + propType + ")ModelFactoryImpl.getAttrValueDerived(__getSchemaType(), this, \"" + prop.annot.name + "\", typeof(" + propType + ")); ");
 					}
-					this.NoWrite = null;
+					NoWrite = null;
 					// Derived, inverse and derived-redeclared attributes get a setter that throws
 					// NoWriteException.
-					if ((dictionary2.ContainsKey(prop.annot.name) && Sharpen.Extensions.Get(dictionary2, prop.annot.name)) || (prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) || prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR)))
+					if ((typeDeclares.ContainsKey(prop.annot.name) && Sharpen.Extensions.Get(typeDeclares, prop.annot.name)) || (prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) || prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR)))
 					{
-						this.NoWrite = " throw new NoWriteException(\"Not allowed to write into redeclared or derived field.\"); ";
+						NoWrite = " throw new NoWriteException(\"Not allowed to write into redeclared or derived field.\"); ";
 					}
 					// The extra true argument tells setAttrValue to keep the hash index for this
 					// attribute up to date.
-					string str = hashSet2.Contains(prop.annot.name) ? ", true" : string.Empty;
-					StringBuilder stringBuilder2 = new StringBuilder(this.CheckNoWrite(" ModelFactoryImpl.setAttrValue(__getSchemaType(), this, " + iPos + ", (Object)value, typeof(" + text2 + ")" + str + "); "));
-					sb.Append(string.Concat(new string[]
-					{
-						"  ",
-						text,
-						text3,
-						" ",
-						text2,
-						" ",
-						prop.name,
-						" { get { ",
-						stringBuilder.ToString(),
-						" } ",
-						text4,
-						"set { ",
-						stringBuilder2.ToString(),
-						" } } \n"
-					}));
+					string hashed = hashedProps.Contains(prop.annot.name) ? ", true" : string.Empty;
+					StringBuilder setValue = new StringBuilder(CheckNoWrite(" ModelFactoryImpl.setAttrValue(__getSchemaType(), this, " + iPos + ", (Object)value, typeof(" + propType + ")" + hashed + "); "));
+					sb.Append("  " + @override + accessMode + " " + propType + " " + prop.name + " { get { " + getValue.ToString() + " } " + getMode + "set { " + setValue.ToString() + " } } \n");
 					if (!prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) && !prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR) && prop.ptype is IfaceOrCls)
 					{
 						// Aggregate-typed attributes get a parameterless _new, while entity- and
 						// select-typed ones take the element type.
 						if (prop.aggrs != null || (((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON))))
 						{
-							if (flag)
+							if (implementCreateAttrs)
 							{
-								sb.Append(this.CheckNoWrite(string.Concat(new string[]
-								{
-									"  ",
-									text,
-									text3,
-									" ",
-									text2,
-									" ",
-									prop.name,
-									"_new() { return (",
-									text2,
-									")ModelFactoryImpl.createAttrAggr(__getSchemaType(), this, ",
-									iPos.ToString(),
-									", typeof(",
-									text2,
-									"), null); } \n"
-								})));
+								sb.Append(CheckNoWrite("  " + @override + accessMode + " " + propType + " " + prop.name + "_new() { return (" + propType + ")ModelFactoryImpl.createAttrAggr(__getSchemaType(), this, " + iPos + ", typeof(" + propType + "), null); } \n"));
 							}
 						}
 						else
 						{
 							if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && !((IfaceOrCls)prop.ptype).annot.@params.ContainsKey(Annot.BASEDON))
 							{
-								if (flag)
+								if (implementCreateAttrs)
 								{
-									sb.Append(this.CheckNoWrite(string.Concat(new string[]
-									{
-										"  ",
-										text,
-										text3,
-										" ",
-										text2,
-										" ",
-										prop.name,
-										"_new(System.Type type) { return (",
-										text2,
-										")ModelFactoryImpl.createAttrElement(__getSchemaType(), this, ",
-										iPos.ToString(),
-										", typeof(",
-										text2,
-										"), type); } \n"
-									})));
+									sb.Append(CheckNoWrite("  " + @override + accessMode + " " + propType + " " + prop.name + "_new(System.Type type) { return (" + propType + ")ModelFactoryImpl.createAttrElement(__getSchemaType(), this, " + iPos + ", typeof(" + propType + "), type); } \n"));
 								}
 							}
 							else
 							{
 								if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.SELECT".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON)))
 								{
-									if (flag)
+									if (implementCreateAttrs)
 									{
-										sb.Append(this.CheckNoWrite(string.Concat(new string[]
-										{
-											"  ",
-											text,
-											text3,
-											" ",
-											text2,
-											" ",
-											prop.name,
-											"_new(System.Type type) { return (",
-											text2,
-											")ModelFactoryImpl.createAttrElement(__getSchemaType(), this, ",
-											iPos.ToString(),
-											", typeof(",
-											text2,
-											"), type); } \n"
-										})));
+										sb.Append(CheckNoWrite("  " + @override + accessMode + " " + propType + " " + prop.name + "_new(System.Type type) { return (" + propType + ")ModelFactoryImpl.createAttrElement(__getSchemaType(), this, " + iPos + ", typeof(" + propType + "), type); } \n"));
 									}
 								}
 							}
@@ -306,15 +241,15 @@ namespace Melvedex.Express.sourcegen.cs
 			}
 			// Inverts the slot map so that index slot-1 holds the name, matching the array layout
 			// after slot 0.
-			string[] array2 = new string[dictionary.Count];
-			foreach (string text5 in dictionary.Keys)
+			string[] attrNames = new string[attrSlots.Count];
+			foreach (string name in attrSlots.Keys)
 			{
-				array2[Sharpen.Extensions.Get(dictionary, text5) - 1] = text5;
+				attrNames[Sharpen.Extensions.Get(attrSlots, name) - 1] = name;
 			}
 			sb.Append("  static private System.String[] __attributeNames = new String[]{ ");
-			for (int i = 0; i < array2.Length; i++)
+			for (int i = 0; i < attrNames.Length; i++)
 			{
-				sb.Append(((i == 0) ? string.Empty : ", ") + "\"" + array2[i] + "\"");
+				sb.Append(((i == 0) ? string.Empty : ", ") + "\"" + attrNames[i] + "\"");
 			}
 			sb.Append(" };\n");
 			sb.Append("  static public System.String[] __getAttributeNames() { return __attributeNames; }\n");

@@ -21,25 +21,25 @@ namespace Melvedex.Express.sourcegen.java
 		}
 		protected internal virtual void WriteModule(string folder)
 		{
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append("package Melvedex.Express.schemas." + this.module.name + "; \n\n");
-			SourceWriter.AddCommonImports(stringBuilder);
-			string hashAttributes = this.GetHashAttributes();
+			StringBuilder sb = new StringBuilder();
+			sb.Append("package Melvedex.Express.schemas." + module.name + "; \n\n");
+			SourceWriter.AddCommonImports(sb);
+			string hashAttributes = GetHashAttributes();
 			// The raw hashAttributes list goes into the schema annotation so the runtime can read
 			// it back.
-			stringBuilder.Append("  @EDMSchema(name=\"" + this.module.name + "\"" + ((hashAttributes == null) ? string.Empty : (",hashAttributes=\"" + hashAttributes + "\"")) + ")\n");
-			stringBuilder.Append("  public abstract class " + this.module.name + " extends ModelType { \n\n");
-			string[] array = (hashAttributes == null) ? new string[0] : Sharpen.Extensions.Split(hashAttributes, ",");
-			for (int i = 0; i < array.Length; i++)
+			sb.Append("  @EDMSchema(name=\"" + module.name + "\"" + ((hashAttributes == null) ? string.Empty : (",hashAttributes=\"" + hashAttributes + "\"")) + ")\n");
+			sb.Append("  public abstract class " + module.name + " extends ModelType { \n\n");
+			string[] typeAttrs = (hashAttributes == null) ? new string[0] : Sharpen.Extensions.Split(hashAttributes, ",");
+			for (int i = 0; i < typeAttrs.Length; i++)
 			{
-				string text = Sharpen.Runtime.Substring(array[i], 0, array[i].IndexOf('.'));
-				string text2 = Sharpen.Runtime.Substring(array[i], array[i].IndexOf('.') + 1);
+				string typeName = Sharpen.Runtime.Substring(typeAttrs[i], 0, typeAttrs[i].IndexOf('.'));
+				string attrName = Sharpen.Runtime.Substring(typeAttrs[i], typeAttrs[i].IndexOf('.') + 1);
 				// Produces one selectXByY method per "Entity.attr" entry. An entry without a dot
 				// fails in Substring.
-				stringBuilder.Append("    public " + text + " select" + text + "By" + text2 + "(Object value) { return (" + text + ")selectInstancesByHashAttribute(" + text + ".class, \"" + text2 + "\", value); } \n");
+				sb.Append("    public " + typeName + " select" + typeName + "By" + attrName + "(Object value) { return (" + typeName + ")selectInstancesByHashAttribute(" + typeName + ".class, \"" + attrName + "\", value); } \n");
 			}
-			stringBuilder.Append("  } \n");
-			this.String2File(new Sharpen.FilePath(folder, this.module.name + ".java"), stringBuilder.ToString());
+			sb.Append("  } \n");
+			String2File(new Sharpen.FilePath(folder, module.name + ".java"), sb.ToString());
 		}
 		protected internal virtual void WriteNamedType(Sharpen.FilePath _file, IfaceOrCls nt)
 		{
@@ -47,44 +47,37 @@ namespace Melvedex.Express.sourcegen.java
 			{
 				return;
 			}
-			StringBuilder stringBuilder = new StringBuilder();
-			stringBuilder.Append("package Melvedex.Express.schemas." + this.module.name + "; \n\n");
-			SourceWriter.AddCommonImports(stringBuilder);
-			this.WriteNamedTypeContent(stringBuilder, nt);
-			this.String2File(_file, stringBuilder.ToString());
+			StringBuilder sb = new StringBuilder();
+			sb.Append("package Melvedex.Express.schemas." + module.name + "; \n\n");
+			SourceWriter.AddCommonImports(sb);
+			WriteNamedTypeContent(sb, nt);
+			String2File(_file, sb.ToString());
 		}
 		protected internal virtual void WriteAnnot(StringBuilder sb, Annot annot)
 		{
-			sb.Append(string.Concat(new string[]
-			{
-				"@",
-				annot.type,
-				"(name=\"",
-				annot.name,
-				"\""
-			}));
+			sb.Append("@" + annot.type + "(name=\"" + annot.name + "\"");
 			if (annot.@params != null)
 			{
-				foreach (string text in annot.@params.Keys)
+				foreach (string key in annot.@params.Keys)
 				{
 					// Parameter values are written verbatim, so string values must already carry
 					// their own quotes.
-					sb.Append("," + text + "=" + Sharpen.Extensions.Get(annot.@params, text));
+					sb.Append("," + key + "=" + Sharpen.Extensions.Get(annot.@params, key));
 				}
 			}
 			sb.Append(") \n");
 		}
 		protected internal virtual void WriteNamedTypeContent(StringBuilder sb, IfaceOrCls nt)
 		{
-			bool flag = this.options.Contains(",New,");
-			bool flag8 = nt is ClsPredefEnum;
+			bool supportCreateModelMethods = options.Contains(",New,");
+			bool isNamedTypeEnum = nt is ClsPredefEnum;
 			if (nt.annot != null)
 			{
-				this.WriteAnnot(sb, nt.annot);
+				WriteAnnot(sb, nt.annot);
 			}
 			// Kind 1 is a class and kind 3 an abstract class. Any other kind is an interface,
 			// unless the type is a predefined enum.
-			sb.Append("public " + (flag8 ? "enum" : ((nt.kind == 1) ? "class" : ((nt.kind == 3) ? "abstract class" : "interface"))) + " " + nt.name);
+			sb.Append("public " + (isNamedTypeEnum ? "enum" : ((nt.kind == 1) ? "class" : ((nt.kind == 3) ? "abstract class" : "interface"))) + " " + nt.name);
 			if (nt.kind != 0)
 			{
 				if (nt.extend != null && nt.extend.Length > 0)
@@ -117,24 +110,24 @@ namespace Melvedex.Express.sourcegen.java
 					{
 						// An interface can only extend, so impl entries continue the extends list,
 						// or start it when there is no extend.
-						sb.Append((((i == 0 && (nt.extend == null || nt.extend.Length == 0)) ? " extends " : ",") + SourceWriter.FixGenTypeName(nt.impl[i].name, true)).ToString());
+						sb.Append(((i == 0 && (nt.extend == null || nt.extend.Length == 0)) ? " extends " : ",") + SourceWriter.FixGenTypeName(nt.impl[i].name, true));
 					}
 				}
 			}
 			sb.Append(" { \n\n");
-			if (nt.contstructors != null)
+			if (nt.constructors != null)
 			{
-				for (int i = 0; i < nt.contstructors.Length; i++)
+				for (int i = 0; i < nt.constructors.Length; i++)
 				{
 					sb.Append("  public " + nt.name + "(");
-					for (int j = 0; j < nt.contstructors[i].Length; j++)
+					for (int j = 0; j < nt.constructors[i].Length; j++)
 					{
 						// Parameters are named v, v1, v2 and so on, and the super call below must
 						// pass them in the same order.
-						sb.Append(((j == 0) ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.contstructors[i][j].name, true) + " v" + ((j == 0) ? string.Empty : string.Empty + j));
+						sb.Append(((j == 0) ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.constructors[i][j].name, true) + " v" + ((j == 0) ? string.Empty : string.Empty + j));
 					}
 					sb.Append(") { super(");
-					for (int j = 0; j < nt.contstructors[i].Length; j++)
+					for (int j = 0; j < nt.constructors[i].Length; j++)
 					{
 						sb.Append(((j == 0) ? string.Empty : ", ") + "v" + ((j == 0) ? string.Empty : string.Empty + j));
 					}
@@ -145,54 +138,54 @@ namespace Melvedex.Express.sourcegen.java
 			for (int i = 0; nt.props != null && i < nt.props.Length; i++)
 			{
 				Prop prop = nt.props[i];
-				string text2 = SourceWriter.MakePropertyTypeName(prop, this.options, null, false, true);
-				string str = (nt.kind == 3) ? "abstract " : string.Empty;
-				string text3 = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
-				string text4 = (prop.access == PropAccessEnum.PublicGet) ? "protected " : text3;
+				string propType = SourceWriter.MakePropertyTypeName(prop, options, null, false, true);
+				string modifier = (nt.kind == 3) ? "abstract " : string.Empty;
+				string getsetModifier = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
+				string setModifier = (prop.access == PropAccessEnum.PublicGet) ? "protected " : getsetModifier;
 				// Interfaces only declare public getters. Classes declare every accessor.
-				if ("public".Equals(text3) || nt.kind != 0)
+				if ("public".Equals(getsetModifier) || nt.kind != 0)
 				{
 					if (prop.annot != null)
 					{
 						sb.Append("  ");
-						this.WriteAnnot(sb, prop.annot);
+						WriteAnnot(sb, prop.annot);
 					}
-					sb.Append("  " + str + text3 + " " + text2 + " get" + prop.name + "(); \n\n");
-					if ("public".Equals(text4) || nt.kind != 0)
+					sb.Append("  " + modifier + getsetModifier + " " + propType + " get" + prop.name + "(); \n\n");
+					if ("public".Equals(setModifier) || nt.kind != 0)
 					{
 						if (prop.annot != null)
 						{
 							sb.Append("  ");
-							this.WriteAnnot(sb, prop.annot);
+							WriteAnnot(sb, prop.annot);
 						}
-						sb.Append("  " + str + text4 + " void set" + prop.name + "(" + text2 + " val); \n");
+						sb.Append("  " + modifier + setModifier + " void set" + prop.name + "(" + propType + " val); \n");
 					}
 					// A property without an annotation is neither derived nor inverse.
 					if ((prop.annot == null || !prop.annot.@params.ContainsKey(Annot.ISDERIVEDBY) && !prop.annot.@params.ContainsKey(Annot.ISINVERSEFOR)) && prop.ptype is IfaceOrCls)
 					{
 						if (prop.aggrs != null || (((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON))))
 						{
-							if (flag)
+							if (supportCreateModelMethods)
 							{
-								sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(); \n");
+								sb.Append("  " + modifier + getsetModifier + " " + propType + " " + prop.name + "_new(); \n");
 							}
 						}
 						else
 						{
 							if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && !((IfaceOrCls)prop.ptype).annot.@params.ContainsKey(Annot.BASEDON))
 							{
-								if (flag)
+								if (supportCreateModelMethods)
 								{
-									sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(Class type); \n");
+									sb.Append("  " + modifier + getsetModifier + " " + propType + " " + prop.name + "_new(Class type); \n");
 								}
 							}
 							else
 							{
 								if (prop.aggrs == null && ((IfaceOrCls)prop.ptype).annot != null && "EDMDefinedTypeEnum.SELECT".Equals(Sharpen.Extensions.Get(((IfaceOrCls)prop.ptype).annot.@params, Annot.BASEDON)))
 								{
-									if (flag)
+									if (supportCreateModelMethods)
 									{
-										sb.Append("  " + str + text3 + " " + text2 + " " + prop.name + "_new(Class type); \n");
+										sb.Append("  " + modifier + getsetModifier + " " + propType + " " + prop.name + "_new(Class type); \n");
 									}
 								}
 							}
@@ -203,9 +196,9 @@ namespace Melvedex.Express.sourcegen.java
 			}
 			if (nt.annot != null && nt.annot.@params.ContainsKey(Annot.BASEDON) && !"EDMDefinedTypeEnum.SELECT".Equals(Sharpen.Extensions.Get(nt.annot.@params, Annot.BASEDON)) && !"EDMDefinedTypeEnum.AGGREGATE".Equals(Sharpen.Extensions.Get(nt.annot.@params, Annot.BASEDON)))
 			{
-				object basedOnType = nt.contstructors[1][0];
+				object basedOnType = nt.constructors[1][0];
 			}
-			if (flag8)
+			if (isNamedTypeEnum)
 			{
 				// Enum constants are joined by commas with no trailing semicolon.
 				for (int i = 0; i < ((ClsPredefEnum)nt).items.Length; i++)
@@ -222,12 +215,12 @@ namespace Melvedex.Express.sourcegen.java
 		/// </summary>
 		public override void MakeSources(string folder)
 		{
-			this.WriteModule(folder);
-			foreach (NamedType namedType in this.module.typesByName.Values)
+			WriteModule(folder);
+			foreach (NamedType namedType in module.typesByName.Values)
 			{
 				if (namedType is IfaceOrCls && !(namedType is ClsPredef))
 				{
-					this.WriteNamedType(new Sharpen.FilePath(folder, namedType.name + ".java"), (IfaceOrCls)namedType);
+					WriteNamedType(new Sharpen.FilePath(folder, namedType.name + ".java"), (IfaceOrCls)namedType);
 				}
 			}
 		}
