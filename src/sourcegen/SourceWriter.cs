@@ -24,7 +24,7 @@ namespace Melvedex.Express.sourcegen
 		/// Builds nested generic names from the outermost aggregate inward. For example, aggrs
 		/// {"List","Set"} with ptype "Real" gives "List&lt;Set&lt;Real&gt;&gt;".
 		/// </summary>
-		protected internal static string MakePropertyTypeName(Prop prop, string options, HashSet<string> Aggrs, bool needWrapEnums, bool removeGenericPrimitives)
+		protected internal static string MakePropertyTypeName(Prop prop, string options, HashSet<string> aggrs, bool needWrapEnums, bool removeGenericPrimitives)
 		{
 			// Only the first aggregate kind is checked, so any chain that starts with AGGREGATE
 			// collapses to plain "Aggregate".
@@ -77,24 +77,24 @@ namespace Melvedex.Express.sourcegen
 			name = FixGenTypeName(name, removeGenericPrimitives);
 			// Each nested aggregate is listed too: "ListType<ListType<long>>" adds "ListType<long>".
 			string nested = name;
-			for (int i = 0; Aggrs != null && prop.aggrs != null && i < prop.aggrs.Length; i++)
+			for (int i = 0; aggrs != null && prop.aggrs != null && i < prop.aggrs.Length; i++)
 			{
-				Aggrs.Add(nested);
+				aggrs.Add(nested);
 				nested = Sharpen.Runtime.Substring(nested, nested.IndexOf('<') + 1, nested.LastIndexOf('>'));
 			}
 			return name;
 		}
 
-		protected internal static void AddAggrDTDefinitions(IfaceOrCls nt, HashSet<string> Aggrs, bool removeGenericPrimitives)
+		protected internal static void AddAggrDTDefinitions(IfaceOrCls nt, HashSet<string> aggrs, bool removeGenericPrimitives)
 		{
-			if (Aggrs == null)
+			if (aggrs == null)
 			{
 				return;
 			}
 			if (nt.annot != null && nt.annot.@params.ContainsKey(Annot.BASEDON) && !"EDMDefinedTypeEnum.SELECT".Equals(nt.annot.@params.Get(Annot.BASEDON)) && "EDMDefinedTypeEnum.AGGREGATE".Equals(nt.annot.@params.Get(Annot.BASEDON)))
 			{
 				IfaceOrCls basedPType = nt.constructors[1][0];
-				Aggrs.Add(FixGenTypeName(basedPType.name, removeGenericPrimitives));
+				aggrs.Add(FixGenTypeName(basedPType.name, removeGenericPrimitives));
 			}
 		}
 
@@ -136,11 +136,11 @@ namespace Melvedex.Express.sourcegen
 			{
 				_file.GetParentFile().Mkdirs();
 			}
-			FileOutputStream exampleRunFile = new FileOutputStream(_file);
+			FileOutputStream output = new FileOutputStream(_file);
 			// The text is written as ISO-8859-1, so characters outside Latin-1 cannot be kept as
 			// they are.
-			exampleRunFile.Write(Sharpen.Runtime.GetBytesForString(str, "ISO-8859-1"));
-			exampleRunFile.Close();
+			output.Write(Sharpen.Runtime.GetBytesForString(str, "ISO-8859-1"));
+			output.Close();
 			generatedFiles.Add(_file);
 		}
 	}

@@ -168,22 +168,22 @@ namespace Melvedex.Express.express.expxml
 					}
 				}
 				nodeList = e.GetElementsByTagName("explicit");
-				for (int j_1 = 0; j_1 < nodeList.Count; j_1++)
+				for (int j = 0; j < nodeList.Count; j++)
 				{
-					XmlElement a = (XmlElement)nodeList.Item(j_1);
+					XmlElement a = (XmlElement)nodeList.Item(j);
 					string aName = a.GetAttribute("name");
-					string ren = null;
+					string redeclaredIn = null;
 					// A name such as "SELF\\Parent.attr" marks a redeclaration: "Parent" is stored
 					// as the redeclared entity and "attr" as the name.
 					if (aName.StartsWith("SELF\\"))
 					{
-						ren = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
+						redeclaredIn = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
 						aName = Sharpen.Runtime.Substring(aName, aName.LastIndexOf('.') + 1);
 					}
 					Attr attr = new Attr(aName, ReadTypeDef(a, null));
-					if (ren != null)
+					if (redeclaredIn != null)
 					{
-						attr.isRedeclarationOf = ren;
+						attr.isRedeclarationOf = redeclaredIn;
 					}
 					if ("YES".Equals(a.GetAttribute("optional")))
 					{
@@ -194,39 +194,39 @@ namespace Melvedex.Express.express.expxml
 				// GetElementsByTagName searches all descendants, so nested elements of the same
 				// tag are also read as attributes.
 				nodeList = e.GetElementsByTagName("derived");
-				for (int j_2 = 0; j_2 < nodeList.Count; j_2++)
+				for (int j = 0; j < nodeList.Count; j++)
 				{
-					XmlElement a = (XmlElement)nodeList.Item(j_2);
+					XmlElement a = (XmlElement)nodeList.Item(j);
 					string aName = a.GetAttribute("name");
-					string ren = null;
+					string redeclaredIn = null;
 					if (aName.StartsWith("SELF\\"))
 					{
-						ren = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
+						redeclaredIn = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
 						aName = Sharpen.Runtime.Substring(aName, aName.LastIndexOf('.') + 1);
 					}
 					Attr attr = new Attr(aName, ReadTypeDef(a, null));
-					if (ren != null)
+					if (redeclaredIn != null)
 					{
-						attr.isRedeclarationOf = ren;
+						attr.isRedeclarationOf = redeclaredIn;
 					}
 					entity.attrs.AddItem(attr);
 					attr.isDerivedBy = a.GetAttribute("expression");
 				}
 				nodeList = e.GetElementsByTagName("inverse");
-				for (int j_3 = 0; j_3 < nodeList.Count; j_3++)
+				for (int j = 0; j < nodeList.Count; j++)
 				{
-					XmlElement a = (XmlElement)nodeList.Item(j_3);
+					XmlElement a = (XmlElement)nodeList.Item(j);
 					string aName = a.GetAttribute("name");
-					string ren = null;
+					string redeclaredIn = null;
 					if (aName.StartsWith("SELF\\"))
 					{
-						ren = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
+						redeclaredIn = Sharpen.Runtime.Substring(aName, "SELF\\".Length, aName.LastIndexOf('.'));
 						aName = Sharpen.Runtime.Substring(aName, aName.LastIndexOf('.') + 1);
 					}
 					Attr attr = new Attr(aName, ReadTypeDef(a, null));
-					if (ren != null)
+					if (redeclaredIn != null)
 					{
-						attr.isRedeclarationOf = ren;
+						attr.isRedeclarationOf = redeclaredIn;
 					}
 					entity.attrs.AddItem(attr);
 					attr.isInverseFor = a.GetAttribute("entity") + "." + a.GetAttribute

@@ -25,12 +25,12 @@ namespace Melvedex.Express.oo.model{
         /// Shared empty map used by every Annot built without parameters, so adding to it affects
         /// all of them.
         /// </summary>
-        public static Dictionary<string, string> params0 = new Dictionary<string, string>(1);
+        public static Dictionary<string, string> noParams = new Dictionary<string, string>(1);
 
         public string type;
 		public string name;
 
-		public Dictionary<string, string> @params = params0;
+		public Dictionary<string, string> @params = noParams;
 
 	    public Annot(string type, string name) : this(type, name, null)
 	    {

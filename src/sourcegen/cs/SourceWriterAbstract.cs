@@ -139,43 +139,38 @@ namespace Melvedex.Express.sourcegen.cs
             // The kind codes map as 1 to class, 3 to abstract class, and anything else to
             // interface; enums are checked first. Kind 0 elsewhere therefore means interface.
             sb.Append("public " + (isNamedTypeEnum ? "enum" : (nt.kind == 1) ? "class" : (nt.kind == 3) ? "abstract class" : "interface") + " " + nt.name);
-            int x;
             if (nt.extend != null && nt.extend.Length > 0)
             {
-                for (x = 0; x < nt.extend.Length; x++)
+                for (int x = 0; x < nt.extend.Length; x++)
                 {
                     sb.Append((x == 0 ? " : " : ",") + SourceWriter.FixGenTypeName(nt.extend[x].name, false));
                 }
             }
-            int x1;
             if (nt.impl != null && nt.impl.Length > 0)
             {
-                for (x1 = 0; x1 < nt.impl.Length; x1++)
+                for (int x = 0; x < nt.impl.Length; x++)
                 {
                     // The first implemented type opens the base list with " : " only when there is
                     // no base class; otherwise it continues the list with a comma.
-                    sb.Append((x1 == 0 && (nt.extend == null || nt.extend.Length == 0) ? " : " : ",") + SourceWriter.FixGenTypeName(nt.impl[x1].name, false));
+                    sb.Append((x == 0 && (nt.extend == null || nt.extend.Length == 0) ? " : " : ",") + SourceWriter.FixGenTypeName(nt.impl[x].name, false));
                 }
             }
             sb.Append(" { \n\n");
-            int constrIdx;
-            int x2;
-            int x3;
             if (nt.constructors != null)
             {
-                for (constrIdx = 0; constrIdx < nt.constructors.Length; constrIdx++)
+                for (int constrIdx = 0; constrIdx < nt.constructors.Length; constrIdx++)
                 {
                     sb.Append("  public " + nt.name + "(");
-                    for (x2 = 0; x2 < nt.constructors[constrIdx].Length; x2++)
+                    for (int x = 0; x < nt.constructors[constrIdx].Length; x++)
                     {
                         // Parameters are named v, v1, v2 and so on, and the base call below has to
                         // use the same names in the same order.
-                        sb.Append((x2 == 0 ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.constructors[constrIdx][x2].name, false) + " v" + (x2 == 0 ? string.Empty : string.Empty + x2));
+                        sb.Append((x == 0 ? string.Empty : ", ") + SourceWriter.FixGenTypeName(nt.constructors[constrIdx][x].name, false) + " v" + (x == 0 ? string.Empty : string.Empty + x));
                     }
                     sb.Append(") : base(");
-                    for (x3 = 0; x3 < nt.constructors[constrIdx].Length; x3++)
+                    for (int x = 0; x < nt.constructors[constrIdx].Length; x++)
                     {
-                        sb.Append((x3 == 0 ? string.Empty : ", ") + "v" + (x3 == 0 ? string.Empty : string.Empty + x3));
+                        sb.Append((x == 0 ? string.Empty : ", ") + "v" + (x == 0 ? string.Empty : string.Empty + x));
                     }
                     sb.Append(") { } \n");
                 }
@@ -193,7 +188,7 @@ namespace Melvedex.Express.sourcegen.cs
                 Prop prop = nt.props[propIdx];
                 propType = MakePropertyTypeName(prop, options, null, true, false);
                 propTypes.Add(propType);
-                string modifier2 = (nt.kind == 3) ? ("abstract ") : (string.Empty);
+                string abstractModifier = (nt.kind == 3) ? ("abstract ") : (string.Empty);
                 string getsetModifier = (prop.access == PropAccessEnum.NoAccess) ? ("protected") : "public";
                 string setModifier = (prop.access == PropAccessEnum.PublicGet) ? ("protected ") : (string.Empty);
                 // Kind 0 means the getter and setter are protected, 1 means public get with a
@@ -228,7 +223,7 @@ namespace Melvedex.Express.sourcegen.cs
                     // The setter is dropped only when it would be protected on an interface (kind
                     // 0), because interface members cannot carry an access modifier. Classes keep
                     // the "protected set".
-                    sb.Append("  " + modifier2 + constrModifier + " " + propType + " " + prop.name + " { get; " + ((!"protected ".Equals(setModifier) || nt.kind != 0) ? setModifier + " set;" : string.Empty) + " } \n");
+                    sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + " { get; " + ((!"protected ".Equals(setModifier) || nt.kind != 0) ? setModifier + " set;" : string.Empty) + " } \n");
                     if (supportExtensionJava)
                     {
                         // Append extension
@@ -254,7 +249,7 @@ namespace Melvedex.Express.sourcegen.cs
                             // If aggregate,_new should provide association to parent instance
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + modifier2 + constrModifier + " " + propType + " " + prop.name + "_new(); \n");
+                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(); \n");
                             }
                             if (supportCreateModelMethods && supportCreateModelMethodsIfNull)
                             {
@@ -270,7 +265,7 @@ namespace Melvedex.Express.sourcegen.cs
                             // If entity, _new should only be passed the attributes not being the parent instancefor IfcRelContainedInSpatialStructure type==IfcElement
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + modifier2 + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
+                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
                             }
                             if (supportCreateModelMethods)
                             {
@@ -306,7 +301,7 @@ namespace Melvedex.Express.sourcegen.cs
                         {
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + modifier2 + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
+                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
                             }
                             if (supportCreateModelMethods)
                             {
@@ -447,10 +442,10 @@ namespace Melvedex.Express.sourcegen.cs
                     // result is "IfcLabel".
                     string entityType = Sharpen.Runtime.Substring(propIface.name, propIface.name.IndexOf('<') + 1, propIface.name.LastIndexOf('>'));
                     sb.Append("  static public implicit operator " + nt.name + "(" + entityType + "[] value) { return (" + propIface.name + ")value; } \n");
-                    NamedType entityTypeIfaceOrCls_ = Sharpen.Extensions.Get<string, NamedType>(module.typesByName, entityType);
+                    NamedType elementNamedType = Sharpen.Extensions.Get<string, NamedType>(module.typesByName, entityType);
                     // Kind 0 is an interface, so entity element types get no single-element
                     // conversion. C# forbids user-defined conversions from an interface type.
-                    bool isEntity = (entityTypeIfaceOrCls_ != null && entityTypeIfaceOrCls_ is IfaceOrCls && ((IfaceOrCls)entityTypeIfaceOrCls_).kind == 0);
+                    bool isEntity = (elementNamedType != null && elementNamedType is IfaceOrCls && ((IfaceOrCls)elementNamedType).kind == 0);
                     // For non-entity element types, a single value can also be converted
                     // implicitly, and it becomes a one-element array.
                     if (!isEntity)
@@ -458,10 +453,9 @@ namespace Melvedex.Express.sourcegen.cs
                         sb.Append("  static public implicit operator " + nt.name + "(" + entityType + " value) { return (" + propIface.name + ")(new " + entityType + "[]{value}); } \n");
                     }
                 }
-                IfaceOrCls entityType2 = nt.constructors[1][0];
                 StringBuilder sbx = extensionIdxAccess;
                 sbx.Append("  static public " + nt.name + " create" + nt.name + "(object o) { \n");
-                sbx.Append("    return new " + nt.name + "((" + entityType2.name + ")o); \n");
+                sbx.Append("    return new " + nt.name + "((" + propIface.name + ")o); \n");
                 sbx.Append("  } \n\n");
             }
             if (isNamedTypeEnum)

@@ -78,7 +78,7 @@ namespace Melvedex.Express.sourcegen.cs {
 			{
 				IfaceOrCls curType = nt;
 				while (curType != null) {
-					((List<IfaceOrCls>) typehierarchy).Add(curType);
+					typehierarchy.Add(curType);
 					// Only the first supertype is followed, so the chain is single inheritance; a
 					// type with no extend ends the walk.
 					curType = curType.extend == null || curType.extend.Length == 0 ? null : curType.extend[0];

@@ -116,7 +116,7 @@ namespace Melvedex.Express.sourcegen.cs {
 				IfaceOrCls curType = nt;
 				// Same single-inheritance walk as the invalid backend, root-last in the list.
 				while (curType != null) {
-					((List<IfaceOrCls>) typehierarchy).Add(curType);
+					typehierarchy.Add(curType);
 					curType = curType.extend == null || curType.extend.Length == 0 ? null : curType.extend[0];
 				}
 			}
@@ -135,8 +135,8 @@ namespace Melvedex.Express.sourcegen.cs {
 					}
 				}
 			}
-			for (int i_1 = typehierarchy.Count - 1; i_1 >= 0; i_1--) {
-				IfaceOrCls c = typehierarchy[i_1];
+			for (int i = typehierarchy.Count - 1; i >= 0; i--) {
+				IfaceOrCls c = typehierarchy[i];
 				for (int j = 0; c.props != null && j < c.props.Length; j++) {
 					Prop p = c.props[j];
 					string t = MakePropertyTypeName(p, options, Aggrs, true, false);
@@ -159,7 +159,7 @@ namespace Melvedex.Express.sourcegen.cs {
 
 					string setValue = CheckNoWrite(" ModelFactoryImpl.setAttrValue(__getSchemaType(), this, \"" + p.annot.name + "\", (Object)value, typeof(" + t + ")); ");
 
-					sb.Append("  " + @override + accessMode + " " + t + " " + p.name + " { get { " + getValue.ToString() + " } " + getMode + "set { " + setValue.ToString() + " } } \n");
+					sb.Append("  " + @override + accessMode + " " + t + " " + p.name + " { get { " + getValue + " } " + getMode + "set { " + setValue + " } } \n");
 
 					if (!(p.annot.@params.ContainsKey(Annot.ISDERIVEDBY) || p.annot.@params.ContainsKey(Annot.ISINVERSEFOR)) && (p.ptype is IfaceOrCls)) {
 						if ((p.aggrs != null) || ((((IfaceOrCls) p.ptype).annot != null) && "EDMDefinedTypeEnum.AGGREGATE".Equals(((IfaceOrCls) p.ptype).annot.@params.Get(Annot.BASEDON)))) {
