@@ -38,9 +38,9 @@ namespace Melvedex.Express.runtime.impl
         if ( ZipInputStreamT == null  ) ZipInputStreamT = System.Reflection.Assembly.LoadFrom("ICSharpCode.SharpZipLib.dll").GetType("ICSharpCode.SharpZipLib.Zip.ZipInputStream", true);
         ConstructorInfo cn = ZipInputStreamT.GetConstructor(new Type[] { typeof(Stream) });
         fs = (Stream) cn.Invoke(new object[] { fs });
-        var ze = ZipInputStreamT.GetMethod("GetNextEntry").Invoke(fs, new object[] { });
+        var entry = ZipInputStreamT.GetMethod("GetNextEntry").Invoke(fs, new object[] { });
         // Only the first zip entry is read, and it must be a file.
-        if (ze == null || ! (Boolean) ze.GetType().GetProperty("IsFile").GetValue(ze, null) )
+        if (entry == null || ! (Boolean) entry.GetType().GetProperty("IsFile").GetValue(entry, null) )
           throw new Exception("Wrong content in Zip file ");
       }
       return fs;
@@ -115,15 +115,15 @@ namespace Melvedex.Express.runtime.impl
               GZipStreamCI.Invoke(new object[] { fs, CompressionLevelFastest });
           } else if (zipped) {
             if (ZipOutputStreamT == null ) {
-              var za = System.Reflection.Assembly.LoadFrom("ICSharpCode.SharpZipLib.dll");
-              ZipOutputStreamT = za.GetType("ICSharpCode.SharpZipLib.Zip.ZipOutputStream", true);
-              ZipEntryT = za.GetType("ICSharpCode.SharpZipLib.Zip.ZipEntry", true);
+              var zipLib = System.Reflection.Assembly.LoadFrom("ICSharpCode.SharpZipLib.dll");
+              ZipOutputStreamT = zipLib.GetType("ICSharpCode.SharpZipLib.Zip.ZipOutputStream", true);
+              ZipEntryT = zipLib.GetType("ICSharpCode.SharpZipLib.Zip.ZipEntry", true);
             }
             ConstructorInfo cn = ZipOutputStreamT.GetConstructor(new Type[]{typeof(Stream)});
             fs = (Stream)  cn.Invoke(new object[]{fs});
-            var cn2 = ZipEntryT.GetConstructor(new Type[] { typeof(string) });
-            var zse = cn2.Invoke(new object[] { singleEntryName });
-            ZipOutputStreamT.GetMethod("PutNextEntry").Invoke(fs, new object[]{zse});
+            var entryConstructor = ZipEntryT.GetConstructor(new Type[] { typeof(string) });
+            var entry = entryConstructor.Invoke(new object[] { singleEntryName });
+            ZipOutputStreamT.GetMethod("PutNextEntry").Invoke(fs, new object[]{entry});
         }
         return fs;
       }

@@ -68,7 +68,7 @@ public class IsoP28XmlDeserializer : CommonImportExport {
 		TypeInfo ti = null;
 		// A name ending in "-wrapper" is looked up with the suffix removed unless the suffixed
 		// name is itself a key.
-		if (si.typesByEdmName.TryGetValue(fix_Wrappers2(si.typesByEdmName, xml.LocalName), out ti))
+		if (si.typesByEdmName.TryGetValue(fix_Wrappers(si.typesByEdmName, xml.LocalName), out ti))
 			type = ti.facade;
 		else if (!ifcBuiltinTypesByXMLName.TryGetValue(fix_Wrappers(ifcBuiltinTypesByXMLName, xml.LocalName), out type))
 			return null;
@@ -196,7 +196,7 @@ public class IsoP28XmlDeserializer : CommonImportExport {
 		return name.EndsWith("-wrapper") && !types.ContainsKey(name) ? name.Substring(0, name.Length - "-wrapper".Length) : name;
 	}
 
-	private static string fix_Wrappers2(IDictionary<string, TypeInfo> types, string name) {
+	private static string fix_Wrappers(IDictionary<string, TypeInfo> types, string name) {
 		return name.EndsWith("-wrapper") && !types.ContainsKey(name) ? name.Substring(0, name.Length - "-wrapper".Length) : name;
 	}
 

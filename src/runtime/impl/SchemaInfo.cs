@@ -310,40 +310,40 @@ namespace Melvedex.Express.runtime.impl
         /// </summary>
         private Bounds buildBounds(String typeStr)
         {
-            int inumOfContainer = typeStr != null ? typeStr.IndexOf('[') : -1;
-            if (inumOfContainer == -1)
+            int openBracket = typeStr != null ? typeStr.IndexOf('[') : -1;
+            if (openBracket == -1)
             {
                 return null;
             } //the last downmost part
-            Bounds ainumBounds = new Bounds();
-            ainumBounds.low = 0;
-            ainumBounds.high = Int32.MaxValue;
-            int ainumColon = typeStr.IndexOf(':');
-            int akgAggregateRev = typeStr.IndexOf(']');
-            if (ainumColon != -1)
+            Bounds bounds = new Bounds();
+            bounds.low = 0;
+            bounds.high = Int32.MaxValue;
+            int colon = typeStr.IndexOf(':');
+            int closeBracket = typeStr.IndexOf(']');
+            if (colon != -1)
             {
-                string llowStr = typeStr.Substring(inumOfContainer + 1, ainumColon - inumOfContainer - 1).Trim();
-                String ahighStr = typeStr.Substring(ainumColon + 1, akgAggregateRev - ainumColon - 1).Trim();
-                if (!"?".Equals(llowStr) && !"".Equals(llowStr))
+                string lowStr = typeStr.Substring(openBracket + 1, colon - openBracket - 1).Trim();
+                string highStr = typeStr.Substring(colon + 1, closeBracket - colon - 1).Trim();
+                if (!"?".Equals(lowStr) && !"".Equals(lowStr))
                 {
-                    ainumBounds.low = Int32.Parse(llowStr);
+                    bounds.low = Int32.Parse(lowStr);
                 }
                 try
                 {
-                    if (!"?".Equals(ahighStr) && !"".Equals(ahighStr))
+                    if (!"?".Equals(highStr) && !"".Equals(highStr))
                     {
-                        ainumBounds.high = Int32.Parse(ahighStr); //usually 3:? 
+                        bounds.high = Int32.Parse(highStr); //usually 3:? 
                     }
                 }
                 catch (Exception)
                 {
                     // A high value that cannot be parsed becomes 0. An unparsable low value throws
                     // instead.
-                    ainumBounds.high = 0; //means atti's instance valueset stay empty
+                    bounds.high = 0; //means atti's instance valueset stay empty
                 }
             }
-            ainumBounds.nested = buildBounds(typeStr.Substring(akgAggregateRev + 1,typeStr.Length - akgAggregateRev - 1)); // recursion for nested
-            return ainumBounds;
+            bounds.nested = buildBounds(typeStr.Substring(closeBracket + 1,typeStr.Length - closeBracket - 1)); // recursion for nested
+            return bounds;
         }
     }
 }

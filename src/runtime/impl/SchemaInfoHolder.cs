@@ -13,10 +13,10 @@ namespace Melvedex.Express.runtime.impl
 
         public T getSchemaType( Type facade )
 		{
-            T stypX;
-            if(schemasByFacade.TryGetValue(facade, out stypX))
+            T schema;
+            if(schemasByFacade.TryGetValue(facade, out schema))
 			{
-				return stypX;
+				return schema;
 			}
 			return default(T);
 		}

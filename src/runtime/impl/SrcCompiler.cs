@@ -26,7 +26,7 @@ namespace Melvedex.Express.runtime.impl
 			IDictionary<String,String> compilerInfo = new Dictionary<String,String>();
 			compilerInfo["CompilerVersion"] = "v4.0";
 
-			string pcdStr = Environment.CurrentDirectory;
+			string previousDirectory = Environment.CurrentDirectory;
 			try
 			{
 				// Compiles from the temp directory, and the finally block restores the
@@ -48,7 +48,7 @@ namespace Melvedex.Express.runtime.impl
 			}
 			finally
 			{
-				Environment.CurrentDirectory = pcdStr;
+				Environment.CurrentDirectory = previousDirectory;
 			}
 		}
 	}

@@ -66,9 +66,9 @@ namespace Melvedex.Express.runtime.impl
 			if (list == null)
 			{
 				list = new LinkedList<LinkedList<TypeInfo>>();
-				LinkedList<TypeInfo> currList0 = new LinkedList<TypeInfo>();
-				currList0.AddFirst(ti);
-				list.AddFirst(currList0);
+				LinkedList<TypeInfo> rootList = new LinkedList<TypeInfo>();
+				rootList.AddFirst(ti);
+				list.AddFirst(rootList);
 			}
 			if (ti.children == null)
 			{

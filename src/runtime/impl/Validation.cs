@@ -261,7 +261,7 @@ namespace Melvedex.Express.runtime.impl
         {
             // The listener option is restored afterwards so that a caller's listener list survives
             // the copy.
-            object lzoi = model.getOption("OnEntityCreate");
+            object onEntityCreate = model.getOption("OnEntityCreate");
             try
             {
             copyMap = null;
@@ -270,20 +270,20 @@ namespace Melvedex.Express.runtime.impl
             bool RefStore; //Required by deepcopy(), but not used..
             return (EntityType)__copyDeep(out RefStore, si, model, sourceInstance, ref copyMap, true, null, null, this._create, false, null, null);
             }
-            finally { model.setOption("OnEntityCreate", lzoi); }
+            finally { model.setOption("OnEntityCreate", onEntityCreate); }
         }
 
         public delegate bool isDifferentModelsDelegate(object val, object model);
 
-        public static object copyDeep(out bool RefStored, SchemaInfo si, ModelType model2, object o, ref IDictionary<object, object> map, bool skipInverse = true, object parentEntityOrAggr = null, object indexOrProperty = null, CreateElementDelegate _create = null, bool shallowAggr = false, Copying.isDifferentModelsDelegate diffModel = null, object model = null)
+        public static object copyDeep(out bool RefStored, SchemaInfo si, ModelType targetModel, object o, ref IDictionary<object, object> map, bool skipInverse = true, object parentEntityOrAggr = null, object indexOrProperty = null, CreateElementDelegate _create = null, bool shallowAggr = false, Copying.isDifferentModelsDelegate diffModel = null, object model = null)
         {
-            object lzoi=model2.getOption("OnEntityCreate"); 
+            object onEntityCreate=targetModel.getOption("OnEntityCreate"); 
             try {
-				return __copyDeep(out RefStored, si, model2, o, ref map, skipInverse, parentEntityOrAggr, indexOrProperty, _create, shallowAggr, diffModel, model);
-			} finally { model2.setOption("OnEntityCreate", lzoi);}
+				return __copyDeep(out RefStored, si, targetModel, o, ref map, skipInverse, parentEntityOrAggr, indexOrProperty, _create, shallowAggr, diffModel, model);
+			} finally { targetModel.setOption("OnEntityCreate", onEntityCreate);}
 		}
 
-		private static object __copyDeep(out bool RefStored, SchemaInfo si, ModelType model2, object o, ref IDictionary<object, object> map, bool skipInverse, object parentEntityOrAggr, object indexOrProperty, CreateElementDelegate _create, bool shallowAggr, Copying.isDifferentModelsDelegate diffModel, object model)
+		private static object __copyDeep(out bool RefStored, SchemaInfo si, ModelType targetModel, object o, ref IDictionary<object, object> map, bool skipInverse, object parentEntityOrAggr, object indexOrProperty, CreateElementDelegate _create, bool shallowAggr, Copying.isDifferentModelsDelegate diffModel, object model)
         {
 			if (o==null) { RefStored = false; return null; }
             object newInstOrAggr = null;
@@ -293,23 +293,23 @@ namespace Melvedex.Express.runtime.impl
 			// caller not to assign it again.
 			if ((isAggr = o is Aggregate) || o is DefinedTypeAggregate)
             {
-                newInstOrAggr = hlp_CreateViaParent(model2, isAggr ? ((Aggregate)o).getFacadeType() : ((DefinedType)o).getFacadeType(), parentEntityOrAggr, indexOrProperty, _create);
-                var sizeInst = (Aggregate)(isAggr ? o : ((DefinedType)o).ValueAsObject);
-                var sizeToAddTo0 = (Aggregate)(newInstOrAggr is DefinedType ? ((DefinedType)newInstOrAggr).ValueAsObject : newInstOrAggr);
-                if (sizeInst!=null)
+                newInstOrAggr = hlp_CreateViaParent(targetModel, isAggr ? ((Aggregate)o).getFacadeType() : ((DefinedType)o).getFacadeType(), parentEntityOrAggr, indexOrProperty, _create);
+                var sourceAggr = (Aggregate)(isAggr ? o : ((DefinedType)o).ValueAsObject);
+                var targetAggr = (Aggregate)(newInstOrAggr is DefinedType ? ((DefinedType)newInstOrAggr).ValueAsObject : newInstOrAggr);
+                if (sourceAggr!=null)
                 {
-                    var isArray = sizeInst.getAggregateKind() == AggregateKind.Array;
+                    var isArray = sourceAggr.getAggregateKind() == AggregateKind.Array;
                     // Arrays keep positions, including holes. Other kinds append with index -1, so
                     // a null element there is an error.
-                    for (int x = 0, cnt=sizeInst.Length; x < cnt; x++)
+                    for (int x = 0, cnt=sourceAggr.Length; x < cnt; x++)
                     {
-                        object i2=sizeInst.getByIndex(x);
-                        bool RefStored2;
-                        var newVal = __copyDeep(out RefStored2, si, model2, i2, ref map, skipInverse, sizeToAddTo0, isArray ? x : -1, _create, shallowAggr, diffModel, model);
- 						if (!RefStored2)
+                        object element=sourceAggr.getByIndex(x);
+                        bool elementRefStored;
+                        var newVal = __copyDeep(out elementRefStored, si, targetModel, element, ref map, skipInverse, targetAggr, isArray ? x : -1, _create, shallowAggr, diffModel, model);
+ 						if (!elementRefStored)
                         {
                          	if (!isArray && newVal==null) throw new Exception("Nulls in non-array not allowed");
-                            sizeToAddTo0.setByIndex(isArray ? x : -1, newVal);
+                            targetAggr.setByIndex(isArray ? x : -1, newVal);
                         }
                     }
                 }
@@ -344,7 +344,7 @@ namespace Melvedex.Express.runtime.impl
 
                 // The copy is mapped before its attributes are visited, so cyclic references
                 // resolve to the same new instance instead of recursing forever.
-                map.Add(o, newInstOrAggr = model2.create(ift));
+                map.Add(o, newInstOrAggr = targetModel.create(ift));
 
 				for (TypeInfo ti=si.typesByFacade[ift]; ti!=null; ti=ti.parent)
 				{
@@ -355,7 +355,7 @@ namespace Melvedex.Express.runtime.impl
                         if (ai.isRedeclarationOf != null) continue; //do not set redeclared attributes twice.
                         var oldVal = ai.getValue(o);
                         if (oldVal == null) continue;
-                        var ii = __copyDeep(out RefStored, si, model2, oldVal, ref map, skipInverse, newInstOrAggr, ai.pi, _create, shallowAggr, diffModel, model);
+                        var ii = __copyDeep(out RefStored, si, targetModel, oldVal, ref map, skipInverse, newInstOrAggr, ai.pi, _create, shallowAggr, diffModel, model);
                         // Inverse attributes are still traversed when skipInverse is false, but
                         // never assigned; the inverse side is expected to follow from the forward
                         // references.

@@ -96,15 +96,15 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			for (int i = 0; i < tids.Length; i++)
 			{
 				objs.Add(tis[i]); ids.Add(tids[i]);
-				TypeInfo tyInfo = (TypeInfo)tis[i];
-				if (tyInfo.attrs != null)
-					foreach (AttrInfo attr in tyInfo.attrs)
+				TypeInfo ti = (TypeInfo)tis[i];
+				if (ti.attrs != null)
+					foreach (AttrInfo attr in ti.attrs)
 					{
 						// Every attribute needs a database name because the names are looked up by
 						// position; a missing one would shift every later id out of place.
 						if (attr.edmName == null)
 							throw new Exception("Null edmName in attr");
-						attrsObjs.Add((AttrInfo)attr);
+						attrsObjs.Add(attr);
 						attrsNames.Add(attr.edmName);
 					}
 				// A null entry closes each entity's attribute run, so attrsNames stays in step
@@ -122,14 +122,14 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 					ids.Add(atids[i]);
 				}
 			}
-			object[] tdfs = this.typesByFacade.Values.Where(x => x.defType.HasValue).ToArray();
-			string[] tdfsnames = this.typesByFacade.Values.Where(x => x.defType.HasValue).Select(x => x.edmName).ToArray();
-			long[] dtids = edm.GetDefinedTypes(this.edmName, tdfsnames, ID);
+			object[] definedTypes = this.typesByFacade.Values.Where(x => x.defType.HasValue).ToArray();
+			string[] definedTypeNames = this.typesByFacade.Values.Where(x => x.defType.HasValue).Select(x => x.edmName).ToArray();
+			long[] dtids = edm.GetDefinedTypes(this.edmName, definedTypeNames, ID);
 			// Defined types are matched by position too, in the order GetDefinedTypes returns them
-			// for tdfsnames.
+			// for definedTypeNames.
 			for (int i = 0; i < dtids.Length; i++)
 			{
-				objs.Add(tdfs[i]); ids.Add(dtids[i]);
+				objs.Add(definedTypes[i]); ids.Add(dtids[i]);
 			}
 			edm.setObjsIds(this, objs, ids, ID);
 		}
@@ -842,11 +842,11 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 		int index, Type eltype)
 	{
 		long aggr = __inst.__getId();
-		long[] typeList2 = emptyTypeList;
-		Object val2 = edm.GetAggrElementWithNull(aggr, index, ref typeList2);
-		if (val2 == null) return null;
+		long[] typeList = emptyTypeList;
+		Object val = edm.GetAggrElementWithNull(aggr, index, ref typeList);
+		if (val == null) return null;
 		SchemaInfo si = schemasByFacade.getSchemaType(schemaType);
-		return convertEdmValue2Object(si, eltype, val2, typeList2);
+		return convertEdmValue2Object(si, eltype, val, typeList);
 	}
 
 	public static object setAggrValue(Type schemaType, LocalEDMObject __inst,

@@ -307,7 +307,7 @@ namespace Melvedex.Express.runtime.impl.noedm
                 return insts.Where(x => (type.IsInstanceOfType(x) && value.Equals(((object[])x.__getData())[attrIndex]))).Single();
             }
 
-            ModelFactoryImpl.UniqueIndex uf = null;
+            ModelFactoryImpl.UniqueIndex uniqueIndex = null;
             int j, l;
             for (j = 0, l = modelData.indexes.Count; j < l; j++)
             {
@@ -318,21 +318,21 @@ namespace Melvedex.Express.runtime.impl.noedm
                 {
                     if (attrName.Equals(x.__uniqueAttrName))
                     {
-                        uf = x;
+                        uniqueIndex = x;
                         break;
                     }
                 }
             }
 
-            if (uf == null)
+            if (uniqueIndex == null)
             {
-                uf = new UniqueIndex();
-                uf.__uniqueAttrName = attrName;
-                uf.__uniqueFacade = type;
-                uf.__uniqueType = ti;
-                uf.__uniqueAttr = attrIndex;
+                uniqueIndex = new UniqueIndex();
+                uniqueIndex.__uniqueAttrName = attrName;
+                uniqueIndex.__uniqueFacade = type;
+                uniqueIndex.__uniqueType = ti;
+                uniqueIndex.__uniqueAttr = attrIndex;
 
-                uf.__uniqueIndex = new Dictionary<object, NoEDMObject>();
+                uniqueIndex.__uniqueIndex = new Dictionary<object, NoEDMObject>();
                 // The first lookup builds the index from all instances of the type and its
                 // subtypes. Null values are left out. If two instances share a value, the one
                 // enumerated last wins.
@@ -340,15 +340,15 @@ namespace Melvedex.Express.runtime.impl.noedm
                 {
                     object val = ((object[])o.__getData())[attrIndex];
                     if (val != null)
-                        uf.__uniqueIndex[val] = o;
+                        uniqueIndex.__uniqueIndex[val] = o;
                 }
 
-                modelData.indexes.Add(uf);
+                modelData.indexes.Add(uniqueIndex);
             }
 
             NoEDMObject searched;
             // With indexes, a missing value returns null instead of throwing.
-            if (uf.__uniqueIndex.TryGetValue(value, out searched))
+            if (uniqueIndex.__uniqueIndex.TryGetValue(value, out searched))
             {
                 return searched;
             }
@@ -441,42 +441,42 @@ namespace Melvedex.Express.runtime.impl.noedm
             }
             else
             {
-                string sva = ai.isDerivedBy.Trim();
+                string expression = ai.isDerivedBy.Trim();
                 bool HIINDEX = false;
                 bool SIZEOF = false;
 
                 // HIINDEX and SIZEOF are checked in that order, so only one wrapper is peeled at a
                 // time. The inner text runs up to the last ')'.
-                if (sva.StartsWith("HIINDEX("))
+                if (expression.StartsWith("HIINDEX("))
                 {
                     HIINDEX = true;
-                    sva = sva.Substring("HIINDEX(".Length, sva.LastIndexOf(')') - "HIINDEX(".Length).Trim();
+                    expression = expression.Substring("HIINDEX(".Length, expression.LastIndexOf(')') - "HIINDEX(".Length).Trim();
                 }
-                if (sva.StartsWith("SIZEOF("))
+                if (expression.StartsWith("SIZEOF("))
                 {
                     SIZEOF = true;
-                    sva = sva.Substring("SIZEOF(".Length, sva.LastIndexOf(')') - "SIZEOF(".Length).Trim();
+                    expression = expression.Substring("SIZEOF(".Length, expression.LastIndexOf(')') - "SIZEOF(".Length).Trim();
                 }
 
                 // Only simple, end value expressions are supported
                 if (!(
-                    sva.Contains(@"(") ||
-                    sva.Contains(@"|") ||
-                    sva.Contains(@",") ||
-                    sva.Contains(@"<")
+                    expression.Contains(@"(") ||
+                    expression.Contains(@"|") ||
+                    expression.Contains(@",") ||
+                    expression.Contains(@"<")
                    ))
                 {
 
                     // splits the path or constant to it's components
                     object value = null;
                     // A leading digit marks an integer constant, which is parsed as long.
-                    if (char.IsDigit(sva[0]))
+                    if (char.IsDigit(expression[0]))
                     {
-                        value = long.Parse(sva);
+                        value = long.Parse(expression);
                     }
                     else
                     {
-                        string[] tokens = sva.Split('.');
+                        string[] tokens = expression.Split('.');
                         TypeInfo curTi = ti;
                         value = __inst;
                         // Each path step reads through getAttrValueDerived, so derived attributes
@@ -708,13 +708,13 @@ namespace Melvedex.Express.runtime.impl.noedm
                     {
                         // Read through getAttrValue so that forward attributes which are
                         // themselves lazy inverses resolve too.
-                        Object attrJDO1GENValue = getAttrValue(((ModelType)__model).getFacadeType(), inst, ti.GetAttrImplIndexByName(attrRef.edmName), attrRef.pi.PropertyType);
-                        if (attrJDO1GENValue != null)
+                        Object attrValue = getAttrValue(((ModelType)__model).getFacadeType(), inst, ti.GetAttrImplIndexByName(attrRef.edmName), attrRef.pi.PropertyType);
+                        if (attrValue != null)
                         {
                             foreach (AttrInfo attrRefInv in attrRef.usedInInverseAttrs)
                             {
                                 int invAttrIdx = ((TypeInfo)attrRefInv.parent).GetAttrImplIndexByName(attrRefInv.edmName);
-                                _BuildAllInverses(si, inst, attrJDO1GENValue,
+                                _BuildAllInverses(si, inst, attrValue,
                                         attrRefInv.parent.facade, invAttrIdx, attrRefInv);
                             }
                         }
@@ -792,9 +792,9 @@ namespace Melvedex.Express.runtime.impl.noedm
 
             ListData impl = ai.kind == AggregateKind.Array ? new ArrayData(__bo, __inst, attr) : new ListData(__bo, __inst, attr);
 
-            Object atfr = ai.newInst.Invoke(impl);
-            ((object[])__inst.__getData())[attr] = atfr;
-            return atfr;
+            Object inverseAggr = ai.newInst.Invoke(impl);
+            ((object[])__inst.__getData())[attr] = inverseAggr;
+            return inverseAggr;
         }
 
         /// <summary>
@@ -883,7 +883,7 @@ namespace Melvedex.Express.runtime.impl.noedm
                 NoEDMObject __model = (NoEDMObject)((object[])__inst.__getData())[0];
                 ModelData modelData = ((ModelData)(__model.__getData()));
 
-                UniqueIndex uf = null;
+                UniqueIndex uniqueIndex = null;
                 if (modelData.indexes != null)
                 {
 
@@ -897,19 +897,19 @@ namespace Melvedex.Express.runtime.impl.noedm
                         {
                             if (attr == x.__uniqueAttr)
                             {
-                                uf = x;
+                                uniqueIndex = x;
                                 break;
                             }
                         }
                     }
 
-                    if (uf != null)
+                    if (uniqueIndex != null)
                     {
                         if (orig != null)
-                            uf.__uniqueIndex.Remove(orig);
+                            uniqueIndex.__uniqueIndex.Remove(orig);
 
                         if (val != null)
-                            uf.__uniqueIndex[val] = __inst;
+                            uniqueIndex.__uniqueIndex[val] = __inst;
                     }
 
                 }
@@ -1010,8 +1010,8 @@ namespace Melvedex.Express.runtime.impl.noedm
 
             ListData impl = (ai.kind == AggregateKind.Array ) ? new ArrayData(__bo, __inst, attr) : new ListData(__bo, __inst, attr);
 
-            Object atfr = ai.newInst.Invoke(impl);
-            Object aggr = newti == null ? atfr : newti.newInst.Invoke(atfr);
+            Object inverseAggr = ai.newInst.Invoke(impl);
+            Object aggr = newti == null ? inverseAggr : newti.newInst.Invoke(inverseAggr);
 
             Object orig = ((object[])__inst.__getData())[attr];
             if (null != orig)
@@ -1042,8 +1042,8 @@ namespace Melvedex.Express.runtime.impl.noedm
 
             ListData impl = (ai.kind == AggregateKind.Array) ? new ArrayData(__bo, ld.__inst, ld.__attr) : new ListData(__bo, ld.__inst, ld.__attr);
 
-            Object atfr = ai.newInst.Invoke(impl);
-            Object aggr = newti == null ? atfr : newti.newInst.Invoke(atfr);
+            Object inverseAggr = ai.newInst.Invoke(impl);
+            Object aggr = newti == null ? inverseAggr : newti.newInst.Invoke(inverseAggr);
 
             bool isArray = ((Aggregate)(object)__aggr).getAggregateKind().Equals(AggregateKind.Array);
             if (index == -1)
