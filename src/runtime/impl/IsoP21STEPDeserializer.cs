@@ -147,7 +147,7 @@ namespace Melvedex.Express.runtime.impl
 				Console.WriteLine("Inverse rebuild start " + Thread.CurrentThread.GetHashCode() + " / " + DateTime.Now);
 				// LazyInverses is switched back only when it was not already true; the comment on
 				// this line links that switch to rebuilding the inverses and indexes.
-				if (!((bool)true).Equals( orgLazyInverses)) model.setOption("LazyInverses", orgLazyInverses); //rebuild indexes
+				if (!true.Equals( orgLazyInverses)) model.setOption("LazyInverses", orgLazyInverses); //rebuild indexes
 				Console.WriteLine("Inverse rebuild end " + Thread.CurrentThread.GetHashCode() + " / " + DateTime.Now);
 				model.setOption("OnEntityCreate", orgOnEntityCreate);
 
@@ -309,7 +309,7 @@ namespace Melvedex.Express.runtime.impl
 				if (step.PosType == StepReader.StepS.CollectionStart) { readCollection(attrInfo.pi.PropertyType, o, attrInfo.pi); return; }
 				if (step.PosType == StepReader.StepS.Value || step.PosType == StepReader.StepS.StringValue) { attrInfo.setValue(o, readPrimitive(attrInfo.pi.PropertyType)); return; }
 				//implied wrapper?
-				var res = (Object)readClass(o, attrInfo.pi);
+				var res = readClass(o, attrInfo.pi);
 				if (res != null && !valueSetInside) { attrInfo.setValue(o, fix_DefTypes(res, attrInfo.pi.PropertyType)); }
 			}
 
@@ -336,7 +336,7 @@ namespace Melvedex.Express.runtime.impl
 					else if (step.PosType == StepReader.StepS.CollectionStart) { readCollection(colEType, x, i); } //inner collection can have defined type
 					else
 					{
-						var res = (Object) readClass(x, i);
+						var res = readClass(x, i);
 						if (res != null && !valueSetInside) { ((Aggregate)x).setByIndex(i, fix_DefTypes(res, colEType)); }
 					}
 					if (isArr) i++;

@@ -62,12 +62,12 @@ namespace Melvedex.Express.runtime.impl
             object o;
             Type[] cl;
             TypeInfo ti;
-            Type ti2;
+            Type parentFacade;
             PropertyInfo[] attrs;
             AttrInfo ai;
             EDMAttribute attr;
             Type inner;
-            // ------ 1st pass: only for creation of typelinfo
+            // ------ 1st pass: only for creation of type infos
             cl = facade.Assembly.GetExportedTypes();
             for (ii = 0; ii < cl.Length; ii++)
             {
@@ -152,8 +152,8 @@ namespace Melvedex.Express.runtime.impl
             }
             if (_implStr != null)
             {
-                MethodInfo[] _listOfAddCreateAggrMethodes = this.impl.GetMethods(BindingFlags.Static | BindingFlags.Public);
-                foreach (MethodInfo createAggrMeth in _listOfAddCreateAggrMethodes)
+                MethodInfo[] implMethods = this.impl.GetMethods(BindingFlags.Static | BindingFlags.Public);
+                foreach (MethodInfo createAggrMeth in implMethods)
                 {
                     if (createAggrMeth.Name.StartsWith("__createAggr"))
                     {
@@ -186,23 +186,23 @@ namespace Melvedex.Express.runtime.impl
                 if ( ti0.defType == null )
                 {
                     // Deriving directly from EntityTypeBase means the entity is a root.
-                    ti2 = typeof(EntityTypeBase).Equals(ti0.facade.BaseType) ? null : ti0.facade.BaseType;
+                    parentFacade = typeof(EntityTypeBase).Equals(ti0.facade.BaseType) ? null : ti0.facade.BaseType;
                     if (ti0.facade.IsInterface)
                     {
                         foreach (Type b in ti0.facade.GetInterfaces())
                         {
                             // For interfaces, the most derived EntityType sub-interface becomes
                             // the parent.
-                            if (typeof(EntityType).IsAssignableFrom(b) && !typeof(EntityType).Equals(b) && (ti2 == null || ti2.IsAssignableFrom(b)))
+                            if (typeof(EntityType).IsAssignableFrom(b) && !typeof(EntityType).Equals(b) && (parentFacade == null || parentFacade.IsAssignableFrom(b)))
                             {
-                                ti2 = b;
+                                parentFacade = b;
                             }
                         }
                     }
 
-                    if (ti2 != null)
+                    if (parentFacade != null)
                     {
-                        ti0.parent = typesByFacade[ti2];
+                        ti0.parent = typesByFacade[parentFacade];
                         if (ti0.parent.children == null)
                         {
                             ti0.parent.children = new LinkedList<TypeInfo>();

@@ -255,7 +255,7 @@ namespace Melvedex.Express.runtime.impl {
 						RB();
 					}
 				}
-			} while (RB_1() && (inComment || inStr || b != chr));
+			} while (TryRB() && (inComment || inStr || b != chr));
 			// Hitting end of input here is reported as EOF, not thrown as in RB.
 			PosType = b == -1 ? StepS.EOF : StepS.EntityId;
 			return b != -1;
@@ -368,7 +368,7 @@ namespace Melvedex.Express.runtime.impl {
 		}
 
 		/// <summary>
-		/// RB throws once it reaches the end of input. RB_1 returns false there instead, and only
+		/// RB throws once it reaches the end of input. TryRB returns false there instead, and only
 		/// _SkipToEntityId uses it.
 		/// </summary>
 		private void RB() {
@@ -388,7 +388,7 @@ namespace Melvedex.Express.runtime.impl {
 			bb = buf[bufPos++];
 		}
 
-		private bool RB_1() {
+		private bool TryRB() {
 			b = bb;
 			if (bufPos >= bufLen) {
 				basePos += bufLen;
