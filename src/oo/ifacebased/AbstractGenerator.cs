@@ -152,17 +152,17 @@ namespace Melvedex.Express.oo.ifacebased {
 				switch (ni.GetNIType()) {
 				case NIType.DefTypePrimitive:
 				case NIType.DefTypeEnum:
-					nt = AddNt2ni(new IfaceOrCls(name, 1), ni);
+					nt = AddNt2ni(new IfaceOrCls(name, IfaceOrCls.CLASS), ni);
 					break;
 				case NIType.DefTypeAggr:
 				case NIType.DefTypeEntity:
-					nt = AddNt2ni(new IfaceOrCls(name, 1), ni);
+					nt = AddNt2ni(new IfaceOrCls(name, IfaceOrCls.CLASS), ni);
 					break;
 				case NIType.DefTypeSelect:
-					nt = AddNt2ni(new IfaceOrCls(name, 0), ni);
+					nt = AddNt2ni(new IfaceOrCls(name, IfaceOrCls.IFACE), ni);
 					break;
 				case NIType.Entity:
-					nt = AddNt2ni(new IfaceOrCls(name, 0), ni);
+					nt = AddNt2ni(new IfaceOrCls(name, IfaceOrCls.IFACE), ni);
 					break;
 				}
 				module.typesByName[name] = nt;
@@ -176,7 +176,7 @@ namespace Melvedex.Express.oo.ifacebased {
 		/// </summary>
 		protected internal virtual IfaceOrCls[][] MakeConstructorsFromParent(NamedType nt) {
 			IfaceOrCls strongType = nt as IfaceOrCls;
-			if (strongType != null && strongType.constructors == null && strongType.kind == 1 && strongType.extend != null && strongType.extend.Length > 0) {
+			if (strongType != null && strongType.constructors == null && strongType.kind == IfaceOrCls.CLASS && strongType.extend != null && strongType.extend.Length > 0) {
 				strongType.constructors = MakeConstructorsFromParent(strongType.extend[0]);
 			}
 			return strongType == null ? null : strongType.constructors;
@@ -277,7 +277,7 @@ namespace Melvedex.Express.oo.ifacebased {
 				case NIType.Entity:
 					Entity entity = (Entity)Nt2ni(nt);
 					if (entity.supertypes.Count == 0) {
-						itf.extend = new IfaceOrCls[] { (IfaceOrCls)module.typesByName[Edm2OO(itf.kind == 0 ? "ENTITY_IFACE" : "ENTITY_CLASS", false)] };
+						itf.extend = new IfaceOrCls[] { (IfaceOrCls)module.typesByName[Edm2OO(itf.kind == IfaceOrCls.IFACE ? "ENTITY_IFACE" : "ENTITY_CLASS", false)] };
 					} else {
 						itf.extend = new IfaceOrCls[entity.supertypes.Count];
 						for (int i = 0; i < entity.supertypes.Count; i++) {
@@ -396,7 +396,7 @@ namespace Melvedex.Express.oo.ifacebased {
 					prop.access = PropAccessEnum.PublicAll;
 					// Derived attributes are read-only only on kind-1 types. Inverse attributes
 					// are always read-only.
-					if (attr.isDerivedBy != null && nt.kind != 0) {
+					if (attr.isDerivedBy != null && nt.kind != IfaceOrCls.IFACE) {
 						prop.access = PropAccessEnum.PublicGet;
 					}
 					if (attr.isInverseFor != null) {

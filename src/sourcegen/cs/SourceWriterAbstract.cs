@@ -138,7 +138,7 @@ namespace Melvedex.Express.sourcegen.cs
             }
             // The kind codes map as 1 to class, 3 to abstract class, and anything else to
             // interface; enums are checked first. Kind 0 elsewhere therefore means interface.
-            sb.Append("public " + (isNamedTypeEnum ? "enum" : (nt.kind == 1) ? "class" : (nt.kind == 3) ? "abstract class" : "interface") + " " + nt.name);
+            sb.Append("public " + (isNamedTypeEnum ? "enum" : (nt.kind == IfaceOrCls.CLASS) ? "class" : (nt.kind == IfaceOrCls.ABSTRACT) ? "abstract class" : "interface") + " " + nt.name);
             if (nt.extend != null && nt.extend.Length > 0)
             {
                 for (int x = 0; x < nt.extend.Length; x++)
@@ -188,7 +188,7 @@ namespace Melvedex.Express.sourcegen.cs
                 Prop prop = nt.props[propIdx];
                 propType = MakePropertyTypeName(prop, options, null, true, false);
                 propTypes.Add(propType);
-                string abstractModifier = (nt.kind == 3) ? ("abstract ") : (string.Empty);
+                string abstractModifier = (nt.kind == IfaceOrCls.ABSTRACT) ? ("abstract ") : (string.Empty);
                 string getsetModifier = (prop.access == PropAccessEnum.NoAccess) ? ("protected") : "public";
                 string setModifier = (prop.access == PropAccessEnum.PublicGet) ? ("protected ") : (string.Empty);
                 // Kind 0 means the getter and setter are protected, 1 means public get with a
@@ -197,7 +197,7 @@ namespace Melvedex.Express.sourcegen.cs
                 propKinds.Add((!"public".Equals(getsetModifier)) ? 0 : (!"protected ".Equals(setModifier)) ? 2 : 1);
                 // Interface members (kind 0) are written without an access modifier, because C#
                 // does not allow one on interface members here.
-                string constrModifier = (nt.kind != 0) ? getsetModifier : (string.Empty);
+                string memberModifier = (nt.kind != IfaceOrCls.IFACE) ? getsetModifier : (string.Empty);
                 StringBuilder sbContr = sb;
                 string parms = string.Empty;
                 string parmsPrefix = string.Empty;
@@ -212,7 +212,7 @@ namespace Melvedex.Express.sourcegen.cs
                     parmsPrefix = "obj.";
                     modifier = getsetModifier + " static";
                 }
-                if ("public".Equals(getsetModifier) || nt.kind != 0)
+                if ("public".Equals(getsetModifier) || nt.kind != IfaceOrCls.IFACE)
                 {
                     // Append get/set property
                     if (prop.annot != null)
@@ -223,7 +223,7 @@ namespace Melvedex.Express.sourcegen.cs
                     // The setter is dropped only when it would be protected on an interface (kind
                     // 0), because interface members cannot carry an access modifier. Classes keep
                     // the "protected set".
-                    sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + " { get; " + ((!"protected ".Equals(setModifier) || nt.kind != 0) ? setModifier + " set;" : string.Empty) + " } \n");
+                    sb.Append("  " + abstractModifier + memberModifier + " " + propType + " " + prop.name + " { get; " + ((!"protected ".Equals(setModifier) || nt.kind != IfaceOrCls.IFACE) ? setModifier + " set;" : string.Empty) + " } \n");
                     if (supportExtensionJava)
                     {
                         // Append extension
@@ -249,7 +249,7 @@ namespace Melvedex.Express.sourcegen.cs
                             // If aggregate,_new should provide association to parent instance
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(); \n");
+                                sb.Append("  " + abstractModifier + memberModifier + " " + propType + " " + prop.name + "_new(); \n");
                             }
                             if (supportCreateModelMethods && supportCreateModelMethodsIfNull)
                             {
@@ -265,7 +265,7 @@ namespace Melvedex.Express.sourcegen.cs
                             // If entity, _new should only be passed the attributes not being the parent instancefor IfcRelContainedInSpatialStructure type==IfcElement
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
+                                sb.Append("  " + abstractModifier + memberModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
                             }
                             if (supportCreateModelMethods)
                             {
@@ -301,7 +301,7 @@ namespace Melvedex.Express.sourcegen.cs
                         {
                             if (supportCreateModelMethods)
                             {
-                                sb.Append("  " + abstractModifier + constrModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
+                                sb.Append("  " + abstractModifier + memberModifier + " " + propType + " " + prop.name + "_new(System.Type type); \n");
                             }
                             if (supportCreateModelMethods)
                             {
@@ -445,7 +445,7 @@ namespace Melvedex.Express.sourcegen.cs
                     NamedType elementNamedType = Sharpen.Extensions.Get<string, NamedType>(module.typesByName, entityType);
                     // Kind 0 is an interface, so entity element types get no single-element
                     // conversion. C# forbids user-defined conversions from an interface type.
-                    bool isEntity = (elementNamedType != null && elementNamedType is IfaceOrCls && ((IfaceOrCls)elementNamedType).kind == 0);
+                    bool isEntity = (elementNamedType != null && elementNamedType is IfaceOrCls && ((IfaceOrCls)elementNamedType).kind == IfaceOrCls.IFACE);
                     // For non-entity element types, a single value can also be converted
                     // implicitly, and it becomes a one-element array.
                     if (!isEntity)

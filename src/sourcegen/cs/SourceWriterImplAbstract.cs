@@ -91,7 +91,7 @@ namespace Melvedex.Express.sourcegen.cs {
 			foreach (NamedType nt in module.typesByName.Values) {
 				// Types of kind 1 get no skeleton file here; the second loop collects their
 				// aggregate definitions instead.
-				if (nt is IfaceOrCls && !(nt is ClsPredefEnum) && (((IfaceOrCls) nt).kind != 1)) {
+				if (nt is IfaceOrCls && !(nt is ClsPredefEnum) && (((IfaceOrCls) nt).kind != IfaceOrCls.CLASS)) {
 					WriteNamedType(new FilePath(folder, nt.name + "_Impl.cs"), (IfaceOrCls) nt);
 				}
 			}
@@ -99,7 +99,7 @@ namespace Melvedex.Express.sourcegen.cs {
 			// Identify ad DT aggregates
 
 			foreach (NamedType nt in module.typesByName.Values) {
-				if (nt is IfaceOrCls && !(nt is ClsPredefEnum) && (((IfaceOrCls) nt).kind == 1)) {
+				if (nt is IfaceOrCls && !(nt is ClsPredefEnum) && (((IfaceOrCls) nt).kind == IfaceOrCls.CLASS)) {
 					AddAggrDTDefinitions((IfaceOrCls) nt, Aggrs, false);
 				}
 			}

@@ -63,9 +63,9 @@ namespace Melvedex.Express.sourcegen.cs {
 
 		internal override void WriteNamedTypeContent(StringBuilder sb, IfaceOrCls nt) {
 			// Only kind 3 types override the generated members; others declare them new.
-			string @override = (nt.kind == 3) ? "override " : string.Empty;
+			string @override = (nt.kind == IfaceOrCls.ABSTRACT) ? "override " : string.Empty;
 			bool implementCreateAttrs = options.Contains(",New,");
-			sb.Append("public class " + nt.name + "_Impl " + ((nt.kind == 3) ? " : " : " : ") + FixGenTypeName(nt.name, false) + " { \n");
+			sb.Append("public class " + nt.name + "_Impl " + " : " + FixGenTypeName(nt.name, false) + " { \n");
 			sb.Append("  public Type __getSchemaType() { " + "return typeof(Melvedex.Express.schemas." + module.name + "." + module.name + "); " + "}\n");
 			sb.Append("  static protected Type __facadeType = typeof(" + nt.name + "); \n");
 			sb.Append("  public " + @override + " object getEntityKey() { " + "return this; }\n\n");

@@ -84,9 +84,9 @@ namespace Melvedex.Express.sourcegen.cs {
 		}
 
 		internal override void WriteNamedTypeContent(StringBuilder sb, IfaceOrCls nt) {
-			string @override = (nt.kind == 3) ? "override " : string.Empty;
+			string @override = (nt.kind == IfaceOrCls.ABSTRACT) ? "override " : string.Empty;
 			bool implementCreateAttrs = options.Contains(",New,");
-			sb.Append("public class " + nt.name + "_Impl " + ((nt.kind == 3) ? " : " : " : ") + FixGenTypeName(nt.name, false) + ", " + "LocalEDMObject { \n");
+			sb.Append("public class " + nt.name + "_Impl " + " : " + FixGenTypeName(nt.name, false) + ", " + "LocalEDMObject { \n");
 
 			sb.Append("  protected long __id;\n");
 			sb.Append("  public long __getId() { return __id; }\n");

@@ -94,9 +94,9 @@ namespace Melvedex.Express.sourcegen.cs
 				}
 			}
 			// Kind 3 types get "override" on members that the generated base already declares.
-			string @override = (nt.kind == 3) ? "override " : string.Empty;
+			string @override = (nt.kind == IfaceOrCls.ABSTRACT) ? "override " : string.Empty;
 			bool implementCreateAttrs = options.Contains(",New,");
-			sb.Append("public class " + nt.name + "_Impl " + ((nt.kind == 3) ? " : " : " : ") + SourceWriter.FixGenTypeName(nt.name, false) + ", NoEDMObject/*, NoEDMObjectTEMP*/ { \n");
+			sb.Append("public class " + nt.name + "_Impl " + " : " + SourceWriter.FixGenTypeName(nt.name, false) + ", NoEDMObject/*, NoEDMObjectTEMP*/ { \n");
 			sb.Append("  protected object __data;\n");
 			sb.Append("  public object __getData() { return __data; }\n");
 			sb.Append("  public Type __getSchemaType() { return typeof(Melvedex.Express.schemas." + module.name + "." + module.name + "); }\n");

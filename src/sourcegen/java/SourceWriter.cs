@@ -77,8 +77,8 @@ namespace Melvedex.Express.sourcegen.java
 			}
 			// Kind 1 is a class and kind 3 an abstract class. Any other kind is an interface,
 			// unless the type is a predefined enum.
-			sb.Append("public " + (isNamedTypeEnum ? "enum" : ((nt.kind == 1) ? "class" : ((nt.kind == 3) ? "abstract class" : "interface"))) + " " + nt.name);
-			if (nt.kind != 0)
+			sb.Append("public " + (isNamedTypeEnum ? "enum" : ((nt.kind == IfaceOrCls.CLASS) ? "class" : ((nt.kind == IfaceOrCls.ABSTRACT) ? "abstract class" : "interface"))) + " " + nt.name);
+			if (nt.kind != IfaceOrCls.IFACE)
 			{
 				if (nt.extend != null && nt.extend.Length > 0)
 				{
@@ -139,11 +139,11 @@ namespace Melvedex.Express.sourcegen.java
 			{
 				Prop prop = nt.props[i];
 				string propType = SourceWriter.MakePropertyTypeName(prop, options, null, false, true);
-				string modifier = (nt.kind == 3) ? "abstract " : string.Empty;
+				string modifier = (nt.kind == IfaceOrCls.ABSTRACT) ? "abstract " : string.Empty;
 				string getsetModifier = (prop.access == PropAccessEnum.NoAccess) ? "protected" : "public";
 				string setModifier = (prop.access == PropAccessEnum.PublicGet) ? "protected " : getsetModifier;
 				// Interfaces only declare public getters. Classes declare every accessor.
-				if ("public".Equals(getsetModifier) || nt.kind != 0)
+				if ("public".Equals(getsetModifier) || nt.kind != IfaceOrCls.IFACE)
 				{
 					if (prop.annot != null)
 					{
@@ -151,7 +151,7 @@ namespace Melvedex.Express.sourcegen.java
 						WriteAnnot(sb, prop.annot);
 					}
 					sb.Append("  " + modifier + getsetModifier + " " + propType + " get" + prop.name + "(); \n\n");
-					if ("public".Equals(setModifier) || nt.kind != 0)
+					if ("public".Equals(setModifier) || nt.kind != IfaceOrCls.IFACE)
 					{
 						if (prop.annot != null)
 						{
