@@ -172,24 +172,24 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 			if (modelsById.ContainsKey(modelId)) return modelsById[modelId];
 			long[] emptyTypeList = new long[0];
 			long repps = (long)edm.GetAttr(modelId, "Rep", ref emptyTypeList);
-			// Tries to open the repository and the model in mode 1, falling back to mode 0 for
-			// whichever part refuses mode 1.
+			// Tries to open the repository and the model for writing, falling back to read-only for
+			// whichever part refuses.
 			try
 			{
-				edm.ChangeOpenMode(repps, 1);
+				edm.ChangeOpenMode(repps, EdmConstants.SdaiAccessMode_sdaiRW);
 				try
 				{
-					edm.ChangeOpenMode(modelId, 1);
+					edm.ChangeOpenMode(modelId, EdmConstants.SdaiAccessMode_sdaiRW);
 				}
 				catch (Exception)
 				{
-					edm.ChangeOpenMode(modelId, 0);
+					edm.ChangeOpenMode(modelId, EdmConstants.SdaiAccessMode_sdaiRO);
 				}
 			}
 			catch (Exception)
 			{
-				edm.ChangeOpenMode(repps, 0);
-				edm.ChangeOpenMode(modelId, 0);
+				edm.ChangeOpenMode(repps, EdmConstants.SdaiAccessMode_sdaiRO);
+				edm.ChangeOpenMode(modelId, EdmConstants.SdaiAccessMode_sdaiRO);
 			};
 		}
 		else if (modelsById.ContainsKey(modelId))
@@ -379,7 +379,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 		if(res != 0)
 		{
 			long[] edmInsts = edm.SelectInstances(modelId, ti.edmName,
-			attrName + "='" + value.ToString().Replace("'", "''") + "'", 0, 0x00008000);
+			attrName + "='" + value.ToString().Replace("'", "''") + "'", 0, EdmConstants.edmiLocalSelectInstancesOptions_SUBTYPES);
 			if (edmInsts.Length > 1) throw new Exception("Multiple unique keys found");
 			if(edmInsts.Length != 0)
 				edmInst = edmInsts[0];
@@ -415,7 +415,7 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 		{
 			TypeInfo ti = (TypeInfo)si.typesByFacade[typeof(T)];
 			long[] edmInsts = edm.SelectInstances(modelId, ti.edmName,
-				"", 0, subTypes ? 32768 : 0/*Data.FB_IncludeSubs*/);
+				"", 0, subTypes ? EdmConstants.edmiLocalSelectInstancesOptions_SUBTYPES : 0);
 			ret = new T[edmInsts.Length];
 			TypeInfo typeInfo = subTypes ? null : (TypeInfo)si.typesByFacade[typeof(T)];
 			for (int i = 0; i < edmInsts.Length; i++)
@@ -438,8 +438,8 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 		ModelType module = null;
 		// The validation result is stored as an instance in a separate validation results model,
 		// and validationErrors is that instance's id.
-		long validationErrors = (entity == null ? edm.ValidateModel(model.__getId(), null, 0x08000000, 0, null) :
-			edm.ValidateInstance(((LocalEDMObject)entity).__getId(), null, 0x08000000, 0, null));
+		long validationErrors = (entity == null ? edm.ValidateModel(model.__getId(), null, EdmConstants.edmiValidateOptions_FULL_VALIDATION, 0, null) :
+			edm.ValidateInstance(((LocalEDMObject)entity).__getId(), null, EdmConstants.edmiValidateOptions_FULL_VALIDATION, 0, null));
 		Type ve_schema_type = Type.GetType("Melvedex.Express.schemas.edm_validation_result_schema.edm_validation_result_schema", false);
 		if (ve_schema_type == null)
 		{
@@ -1166,17 +1166,17 @@ public class ModelFactoryImpl : Melvedex.Express.runtime.basetypes.ModelFactory
 	}
 
 	/// <summary>
-	/// Every model and its repository are switched to mode 1 before the write transaction starts.
+	/// Every model and its repository are opened for writing before the write transaction starts.
 	/// </summary>
 	public static void start(IList<ModelType> models)
 	{
 		foreach (LocalEDMModel model in models)
 		{
-			long modelId = ((LocalEDMModel)model).__getId();
+			long modelId = model.__getId();
 			long[] emptyTypeList = new long[0];
 			long repps = (long)edm.GetAttr(modelId, "Rep", ref emptyTypeList);
-			edm.ChangeOpenMode(repps, 1);
-			edm.ChangeOpenMode(modelId, 1);
+			edm.ChangeOpenMode(repps, EdmConstants.SdaiAccessMode_sdaiRW);
+			edm.ChangeOpenMode(modelId, EdmConstants.SdaiAccessMode_sdaiRW);
 		}
 		edm.StartModelsWriteTransaction(models.Select(x => ((LocalEDMModel)x).__getId()).ToArray());
 	}
