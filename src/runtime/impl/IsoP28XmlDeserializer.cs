@@ -192,11 +192,7 @@ public class IsoP28XmlDeserializer : CommonImportExport {
 		return o;
 	}
 
-	private static string fix_Wrappers(IDictionary<string, Type> types, string name) {
-		return name.EndsWith("-wrapper") && !types.ContainsKey(name) ? name.Substring(0, name.Length - "-wrapper".Length) : name;
-	}
-
-	private static string fix_Wrappers(IDictionary<string, TypeInfo> types, string name) {
+	private static string fix_Wrappers<T>(IDictionary<string, T> types, string name) {
 		return name.EndsWith("-wrapper") && !types.ContainsKey(name) ? name.Substring(0, name.Length - "-wrapper".Length) : name;
 	}
 
